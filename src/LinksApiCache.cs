@@ -1,0 +1,123 @@
+using HomeSeerAPI;
+using HSCF.Util;
+using System;
+using System.Collections.Generic;
+
+namespace AlbeRix
+{
+    public class LinksApiCache
+    {
+        private TimeSpan updateInterval;
+        private PluginAccess cpsLinks;
+        private DateTime lastExistsTime;
+        private bool lastExistsResult;
+        private Dictionary<int, Tuple<IList<object>, DateTime>> cachedCrossLinkedPeers;
+
+        public LinksApiCache(TimeSpan updateInterval)
+        {
+            this.updateInterval = updateInterval;
+            cachedCrossLinkedPeers = new Dictionary<int, Tuple<IList<object>, DateTime>>();
+            lastExistsTime = DateTime.MinValue;
+            lastExistsResult = false;
+        }
+
+        /// <summary>
+        /// Builds a new PluginAccess when none exists or the old one is disconnected. Any exception
+        /// counts as not connected.
+        /// </summary>
+        private bool Connect(IHSApplication hsApplication)
+        {
+            try
+            {
+                if (cpsLinks == null)
+                {
+                    Console.WriteLine("Attempting to connect to Cps Links");
+                    cpsLinks = new PluginAccess(ref hsApplication, "Cps Links", "");
+                }
+                else if (!cpsLinks.Connected)
+                {
+                    Console.WriteLine("Attempting to reconnect to Cps Links");
+                    cpsLinks = new PluginAccess(ref hsApplication, "Cps Links", "");
+                }
+                return cpsLinks.Connected;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public bool CpsLinksExists(IHSApplication hsApplication)
+        {
+            return CpsLinksExists(hsApplication, this.updateInterval);
+        }
+
+        public bool CpsLinksExists(IHSApplication hsApplication, TimeSpan recheckDelay)
+        {
+            // lastExistsTime starts at DateTime.MinValue, so the first call always connects;
+            // afterwards a failed result is also held until recheckDelay passes.
+            if ((DateTime.UtcNow - lastExistsTime) > recheckDelay)
+            {
+                lastExistsResult = Connect(hsApplication);
+                lastExistsTime = DateTime.UtcNow;
+            }
+            return lastExistsResult;
+        }
+
+        public IList<object> GetCrossLinkedPeers(IHSApplication hsApplication, int deviceRef, bool applySquelch, bool forceRefresh)
+        {
+            if (!forceRefresh)
+            {
+                lock (cachedCrossLinkedPeers)
+                {
+                    if (cachedCrossLinkedPeers.ContainsKey(deviceRef))
+                    {
+                        // Math.Abs makes an entry stamped in the future (after a clock change)
+                        // also count as fresh while within the interval. An entry exactly
+                        // updateInterval old is already stale.
+                        if (Math.Abs((DateTime.UtcNow - cachedCrossLinkedPeers[deviceRef].Item2).TotalSeconds) < updateInterval.TotalSeconds)
+                        {
+                            return cachedCrossLinkedPeers[deviceRef].Item1;
+                        }
+                        else
+                        {
+                            // Stale entries are dropped here, so a later failed lookup returns
+                            // null rather than an old list.
+                            cachedCrossLinkedPeers.Remove(deviceRef);
+                        }
+                    }
+                }
+            }
+
+            // A forced refresh, or a miss, still needs a live connection; when none exists the
+            // method returns null and leaves the cache untouched.
+            if (!Connect(hsApplication))
+            {
+                return null;
+            }
+
+            try
+            {
+                var cachedPeers = cpsLinks.PluginFunction("GetCrossLinkedPeers", new object[] { deviceRef, applySquelch });
+                // A null answer is not cached, so the next call asks the plugin again.
+                if (cachedPeers == null)
+                {
+                    return null;
+                }
+
+                // The cast throws if the plugin returns another type; the catch below turns that
+                // into null.
+                var cachedPeersWithTimestamp = new Tuple<IList<object>, DateTime>((IList<object>)cachedPeers, DateTime.UtcNow);
+                lock (cachedCrossLinkedPeers)
+                {
+                    cachedCrossLinkedPeers[deviceRef] = cachedPeersWithTimestamp;
+                }
+                return cachedPeersWithTimestamp.Item1;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+    }
+}
