@@ -9,7 +9,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
-using static Hspi.DeviceClass;
 
 namespace AlbeRix
 {
@@ -230,7 +229,7 @@ namespace AlbeRix
                 this.StartTimer(5 * 1000);
 
                 if (this.tagPrefix != null)
-                    this.DeviceInfoCache.ApplyTags(this.Rules, fireEvents: false, accountForDeviceValues: true);
+                    this.DeviceInfoCache.ApplyTags(this.Rules, editorMode: false, verbose: false);
 
                 if (this.DeviceInfoCache != null)
                 {
@@ -644,9 +643,8 @@ namespace AlbeRix
             set
             {
                 this.rules = value;
-                // Assigning new rules immediately re-tags the cached devices, without firing
-                // events and ignoring device values.
-                this.DeviceInfoCache?.ApplyTags(this.rules, fireEvents: false, accountForDeviceValues: false);
+                // Assigning new rules immediately re-tags the cached devices.
+                this.DeviceInfoCache?.ApplyTags(this.rules, editorMode: false, verbose: false);
             }
         }
         protected TagRules rules;
@@ -1152,7 +1150,7 @@ namespace AlbeRix
                                             // devices only for devices whose tags changed.
                                             if (this.DeviceInfoCache?.AddDevice(objectRef) != null)
                                             {
-                                                var changedDevices = this.DeviceInfoCache.ApplyTags(this.Rules, fireEvents: false, accountForDeviceValues: false);
+                                                var changedDevices = this.DeviceInfoCache.ApplyTags(this.Rules, editorMode: false, verbose: false);
                                                 if (changedDevices.Count > 0)
                                                 {
                                                     this.DeviceInfoCache.ApplyControlsToVirtualDevices(changedDevices);
@@ -1184,7 +1182,7 @@ namespace AlbeRix
                                         // A ref the cache never held still raises OnDeviceDeleted.
                                         if (this.DeviceInfoCache?.RemoveDevice(objectRef) == true)
                                         {
-                                            var changedDevices = this.DeviceInfoCache.ApplyTags(this.Rules, fireEvents: false, accountForDeviceValues: false);
+                                            var changedDevices = this.DeviceInfoCache.ApplyTags(this.Rules, editorMode: false, verbose: false);
                                             if (changedDevices.Count > 0)
                                             {
                                                 this.DeviceInfoCache.ApplyControlsToVirtualDevices(changedDevices);
@@ -1229,7 +1227,7 @@ namespace AlbeRix
                                             if ((updateResult & cVirtualDeviceChanges) != 0)
                                             {
                                                 // This may be updating tags.
-                                                var changedDevices = this.DeviceInfoCache.ApplyTags(this.Rules, fireEvents: false, accountForDeviceValues: false);
+                                                var changedDevices = this.DeviceInfoCache.ApplyTags(this.Rules, editorMode: false, verbose: false);
                                                 if (changedDevices.Count > 0)
                                                 {
                                                     this.DeviceInfoCache.ApplyControlsToVirtualDevices(changedDevices);
@@ -1238,9 +1236,9 @@ namespace AlbeRix
                                                     // reported at least one changed device. It receives
                                                     // the tags of objectRef, even when the changed
                                                     // devices were others.
-                                                    if (this.OnTagsChangedOverridden && !this.QueueBackgroundEvent((int)BackgroundEventsEnum.OnTagsChanged, objectRef, this.DeviceInfoCache.GetDeviceTags(objectRef, Hspi.TagTypeEnum.All)))
+                                                    if (this.OnTagsChangedOverridden && !this.QueueBackgroundEvent((int)BackgroundEventsEnum.OnTagsChanged, objectRef, this.DeviceInfoCache.GetDeviceTags(objectRef, TagTypeEnum.All)))
                                                     {
-                                                        this.OnTagsChanged(objectRef, this.DeviceInfoCache.GetDeviceTags(objectRef, Hspi.TagTypeEnum.All));
+                                                        this.OnTagsChanged(objectRef, this.DeviceInfoCache.GetDeviceTags(objectRef, TagTypeEnum.All));
                                                     }
                                                 }
                                             }

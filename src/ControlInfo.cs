@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using HomeSeerAPI;
-using static HomeSeerAPI.CAPI;
-using static HomeSeerAPI.VSVGPairs;
+using HomeSeerAPI.CAPI;
+using HomeSeerAPI.VSVGPairs;
 
 namespace AlbeRix
 {

@@ -585,8 +585,8 @@ namespace AlbeRix
 
             switch (readControls)
             {
-                case ReadControlsEnum.ReadAll:
-                case ReadControlsEnum.Passive:
+                case ReadControlsEnum.PreRead:
+                case ReadControlsEnum.LazyRead:
                     processContolStag = true;
                     break;
                 case ReadControlsEnum.OnDemmand:
@@ -927,7 +927,7 @@ namespace AlbeRix
         /// </summary>
         private static bool ApplyRule(DeviceInfoCache deviceInfoCache, DeviceInfo deviceInfo, TagRule tagRule)
         {
-            if (tagRule.MatchLocation == TagRuleMatchLocation.None || tagRule.MatchType == TagRuleMatchType.None)
+            if (tagRule.MatchLocation == TagRuleMatchLocation.Unknown || tagRule.MatchType == TagRuleMatchType.Unknown)
                 return false;
 
             if (string.IsNullOrWhiteSpace(tagRule.Criteria)) return false;
@@ -1042,7 +1042,7 @@ namespace AlbeRix
                     return matchData.ToUpper().EndsWith(critera.ToUpper(), StringComparison.InvariantCultureIgnoreCase);
                 case TagRuleMatchType.Wildcard:
 
-                    return Operators.LikeString(matchData, critera, CompareMethod.Text);
+                    return LikeOperator.LikeString(matchData, critera, CompareMethod.Text);
             }
 
             return false;

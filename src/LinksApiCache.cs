@@ -1,5 +1,4 @@
 using HomeSeerAPI;
-using HSCF.Util;
 using System;
 using System.Collections.Generic;
 

@@ -5,7 +5,7 @@ using System.Text;
 using System.Web;
 using Hspi;
 using Scheduler;
-using Scheduler.clsJQuery;
+using static Scheduler.clsJQuery;
 
 namespace AlbeRix
 {
@@ -282,16 +282,16 @@ namespace AlbeRix
             {
                 editorDeviceInfoCache.UpdateDeviceInfos(plugin.DeviceInfoCache);
                 if (editorRules != null)
-                    editorDeviceInfoCache.ApplyTags(editorRules);
+                    editorDeviceInfoCache.ApplyTags(editorRules, true, false);
             }
 
             // Rules are deep cloned so that edits never touch plugin.Rules until Save. Modified is
             // cleared because a fresh copy has no unsaved changes.
             if (editorRules == null)
             {
-                editorRules = plugin.Rules.DeepClone();
+                editorRules = Utilities.DeepClone(plugin.Rules);
                 editorRules.Modified = false;
-                editorDeviceInfoCache.ApplyTags(editorRules);
+                editorDeviceInfoCache.ApplyTags(editorRules, true, false);
             }
 
             if (editorTagsOpen == null)
@@ -779,7 +779,7 @@ namespace AlbeRix
                     CleanRules(tagPair.Value);
                 }
 
-                plugin.Rules = editorRules.DeepClone();
+                plugin.Rules = Utilities.DeepClone(editorRules);
                 plugin.Rules.Save(plugin);
                 Console.WriteLine("Save request: Save");
                 // Virtual devices are synced from the editor cache, because that copy holds the
@@ -1066,7 +1066,7 @@ namespace AlbeRix
             if (refreshNeeded)
             {
 
-                editorDeviceInfoCache.ApplyTags(editorRules);
+                editorDeviceInfoCache.ApplyTags(editorRules, true, false);
                 pageCommands.Add("refresh", "true");
             }
             else if (modifiedBefore != editorRules.Modified)
@@ -1085,7 +1085,7 @@ namespace AlbeRix
         {
             try
             {
-                editorDeviceInfoCache.ApplyTags(editorRules);
+                editorDeviceInfoCache.ApplyTags(editorRules, true, false);
                 divToUpdate.Add("div" + BuildElementName("RuleEditor", tag),
                     BuildRuleEditorSlideOpen(isAdmin, tag, editorRules.RulesForTag(tag), allowVirtualDevices && editorDeviceInfoCache.GetVirtualDevicesForTag(tag).Count > 0, out _));
                 return false;

@@ -116,7 +116,7 @@ namespace AlbeRix
         public static void WriteDebugLog(AlbeRixPluginBase plugin, AlbeRixPluginBase.LogLevels logLevel, string format, params object[] args)
         {
             if (logLevel == AlbeRixPluginBase.LogLevels.Inherit)
-                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Normal : plugin.LogLevel;
+                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Info : plugin.LogLevel;
 
             if (logLevel > AlbeRixPluginBase.LogLevels.Debug)
                 return;
@@ -131,7 +131,7 @@ namespace AlbeRix
 
         public static void WriteInfoLog(AlbeRixPluginBase plugin, AlbeRixPluginBase.LogLevels logLevel, string format, params object[] args)
         {
-            if (logLevel > AlbeRixPluginBase.LogLevels.Normal)
+            if (logLevel > AlbeRixPluginBase.LogLevels.Info)
                 return;
 
             WriteLog(plugin, null, format, args);
@@ -145,7 +145,7 @@ namespace AlbeRix
         public static void WriteWarningLog(AlbeRixPluginBase plugin, AlbeRixPluginBase.LogLevels logLevel, string format, params object[] args)
         {
             if (logLevel == AlbeRixPluginBase.LogLevels.Inherit)
-                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Normal : plugin.LogLevel;
+                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Info : plugin.LogLevel;
 
             if (logLevel > AlbeRixPluginBase.LogLevels.Warning)
                 return;
@@ -161,7 +161,7 @@ namespace AlbeRix
         public static void WriteErrorLog(AlbeRixPluginBase plugin, AlbeRixPluginBase.LogLevels logLevel, string format, params object[] args)
         {
             if (logLevel == AlbeRixPluginBase.LogLevels.Inherit)
-                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Normal : plugin.LogLevel;
+                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Info : plugin.LogLevel;
 
             if (logLevel > AlbeRixPluginBase.LogLevels.Error)
                 return;
@@ -177,9 +177,9 @@ namespace AlbeRix
         public static void WriteExceptionLog(AlbeRixPluginBase plugin, AlbeRixPluginBase.LogLevels logLevel, Exception ex, string format, params object[] args)
         {
             if (logLevel == AlbeRixPluginBase.LogLevels.Inherit)
-                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Normal : plugin.LogLevel;
+                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Info : plugin.LogLevel;
 
-            if (logLevel > AlbeRixPluginBase.LogLevels.Exception)
+            if (logLevel > AlbeRixPluginBase.LogLevels.Exceptions)
                 return;
 
             WriteErrorLog(plugin, format, args);
