@@ -1112,8 +1112,9 @@ namespace AlbeRix
             double searchPoint, double searchIncrement, int maxAttempts, int graphicsCount, ref List<KeyValuePair<VGPair, string>> pairs)
         {
             // Walks from searchPoint by searchIncrement. Every hit resets the miss counter, and
-            // the walk continues past the end of a range, so a range is collected once. Values
-            // already collected are skipped without counting as an attempt. For example, start -10
+            // the walk continues past the end of a range; a probe that lands in a range collected
+            // before steps over it, so a range is collected once. Values already collected are
+            // skipped without counting as an attempt. For example, start -10
             // and step 1 probe -10, -9, and so on. A hit on the range 0..5 continues the walk at
             // 6.
             var attempts = 0;
@@ -1131,6 +1132,13 @@ namespace AlbeRix
                 {
                     attempts++;
                     searchPoint = IncrementSearch(searchPoint, searchIncrement);
+                    continue;
+                }
+
+                // A range collected before is stepped over, not collected again.
+                if (graphic.PairType != VSVGPairType.SingleValue && checkedValues.Contains(graphic.RangeStart))
+                {
+                    searchPoint = IncrementSearch(searchIncrement > 0 ? graphic.RangeEnd : graphic.RangeStart, searchIncrement);
                     continue;
                 }
 
