@@ -243,14 +243,35 @@ namespace HomeSeerAPI.VSVGPairs
             this.ControlStatus = controlStatus;
         }
 
+        private double value;
+        private double rangeStart;
+        private double rangeEnd;
+
         public ePairStatusControl ControlStatus;
         public VSVGPairType PairType;
-        public double Value;
         public string Status = "";
         public string RangeStatusPrefix = "";
         public string RangeStatusSuffix = "";
-        public double RangeStart;
-        public double RangeEnd;
+
+        /// <summary>A range's value is its start; a single value is the range from itself to itself.</summary>
+        public double Value
+        {
+            get { return this.PairType == VSVGPairType.SingleValue ? this.value : this.rangeStart; }
+            set { this.value = value; }
+        }
+
+        public double RangeStart
+        {
+            get { return this.PairType == VSVGPairType.SingleValue ? this.value : this.rangeStart; }
+            set { this.rangeStart = value; }
+        }
+
+        public double RangeEnd
+        {
+            get { return this.PairType == VSVGPairType.SingleValue ? this.value : this.rangeEnd; }
+            set { this.rangeEnd = value; }
+        }
+
         public bool HasScale;
         public bool HasAdditionalData;
         public RenderLocation Render_Location = new RenderLocation();
