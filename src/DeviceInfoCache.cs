@@ -158,7 +158,8 @@ namespace AlbeRix
         internal void UpdateDeviceInfos(DeviceInfoCache deviceInfoCache)
         {
             this.devicesInfos = new Dictionary<int, DeviceInfo>(deviceInfoCache.devicesInfos);
-            this.ChangeCount = deviceInfoCache.ChangeCount;
+            // The count never goes back, so a copy that was edited keeps change counts it has not used.
+            this.ChangeCount = Math.Max(this.ChangeCount, deviceInfoCache.ChangeCount);
             this.LocationChangeCount = deviceInfoCache.LocationChangeCount;
         }
 

@@ -30,6 +30,9 @@ namespace AlbeRix
 
         private DeviceInfoCache editorDeviceInfoCache;
 
+        // The plugin's change count when the editor copy was last taken from it.
+        private long editorSourceChangeCount;
+
         private TagRules editorRules;
 
         private Dictionary<string, bool> editorTagsOpen;
@@ -277,10 +280,12 @@ namespace AlbeRix
             if (editorDeviceInfoCache == null)
             {
                 editorDeviceInfoCache = new DeviceInfoCache(plugin.DeviceInfoCache);
+                editorSourceChangeCount = plugin.DeviceInfoCache.ChangeCount;
             }
-            else if (plugin.DeviceInfoCache.ChangeCount != editorDeviceInfoCache.ChangeCount)
+            else if (plugin.DeviceInfoCache.ChangeCount != editorSourceChangeCount)
             {
                 editorDeviceInfoCache.UpdateDeviceInfos(plugin.DeviceInfoCache);
+                editorSourceChangeCount = plugin.DeviceInfoCache.ChangeCount;
                 if (editorRules != null)
                     editorDeviceInfoCache.ApplyTags(editorRules, true, false);
             }

@@ -259,8 +259,8 @@ namespace Scheduler
             public string Build()
             {
                 return "<div class='slidingtab'" + Attr("id", this.tab.name) + Attr("title", this.toolTip) + Attr("data-page", this.page) +
-                       Attr("data-open", this.initiallyOpen) + ">" + (this.initiallyOpen ? this.tab.tabName.Selected : this.tab.tabName.Unselected) +
-                       "<div class='tabcontent'>" + this.tab.content + "</div></div>";
+                       Attr("data-open", this.initiallyOpen) + "><div class='closed'>" + this.tab.tabName.Unselected + "</div><div class='open'>" +
+                       this.tab.tabName.Selected + "</div><div class='tabcontent'>" + this.tab.content + "</div></div>";
             }
         }
     }
