@@ -86,6 +86,23 @@ namespace AlbeRix.Tests
         }
 
         [Fact]
+        public void Page_AfterEditsAndANewHomeSeerDevice_ShowsBoth()
+        {
+            this.OpenPage();
+            this.Post("text=Porch&data=");
+            this.Page();
+            this.Post("MatchCriteria_1_1_Porch=Temperature");
+            Assert.Contains("value='Temperature'", this.Page());
+
+            this.Host.AddDevice(new Scheduler.Classes.DeviceClass { Name = "Porch Lamp", UserNote = "#Porch" });
+            this.Host.ChangeDevice(this.Sensor, d => { }, "Image");
+
+            string page = this.Page();
+            Assert.Contains("value='Temperature'", page);
+            Assert.Contains("Porch Lamp", page);
+        }
+
+        [Fact]
         public void RenameAndDeleteLastRule_MoveThenDropTheTag()
         {
             this.OpenPage();

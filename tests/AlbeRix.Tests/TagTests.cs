@@ -39,7 +39,7 @@ namespace AlbeRix.Tests
             Assert.Empty(cache.GetDeviceTags(this.Kitchen, TagTypeEnum.Both));
             Assert.Equal(new[] { "Excluded" }, cache.GetDeviceInfo(this.Kitchen).ExcludedTags);
             Assert.Empty(cache.GetDevicesForTag("Nothing"));
-            Assert.Equal(new HashSet<int> { this.Kitchen }, this.Host.GetVar("##Lights_Devices"));
+            Assert.Equal(new[] { this.Kitchen }, (ISet<int>)this.Host.GetVar("##Lights_Devices"));
             Assert.True(cache.AddTag("Porch"));
             Assert.False(cache.AddTag("porch"));
             Assert.Equal("#Porch", plugin.BuildTagName("Porch"));
