@@ -1114,9 +1114,8 @@ namespace AlbeRix
             // Walks from searchPoint by searchIncrement. Every hit resets the miss counter, and
             // the walk continues past the end of a range; a probe that lands in a range collected
             // before steps over it, so a range is collected once. Values already collected are
-            // skipped without counting as an attempt. For example, start -10
-            // and step 1 probe -10, -9, and so on. A hit on the range 0..5 continues the walk at
-            // 6.
+            // skipped without counting as an attempt. For example, start -10 and step 1 probe
+            // -10, -9, and so on. A hit on the range 0..5 continues the walk at 6.
             var attempts = 0;
             var foundGraphics = 0;
             while (attempts < maxAttempts && foundGraphics < graphicsCount)

@@ -24,7 +24,7 @@ namespace AlbeRix.Tests
         [Fact]
         public void TagsApiCache_AsksThePeerOncePerInterval()
         {
-            var tagsCache = new TagsApiCache(TimeSpan.FromMilliseconds(300));
+            var tagsCache = new TagsApiCache(TimeSpan.FromSeconds(1));
             Assert.False(tagsCache.RendarenTagsExists(this.Host));
             Assert.Null(tagsCache.GetTagsAndDevices(this.Host, false, out long changeCount));
 
@@ -47,7 +47,7 @@ namespace AlbeRix.Tests
             tagsCache.GetTagsAndDevices(this.Host, true, out changeCount);
             Assert.Equal(4, peer.Asked);
 
-            Thread.Sleep(400);
+            Thread.Sleep(1200);
             tagsCache.GetTagsAndDevices(this.Host, false, out changeCount);
             tagsCache.GetDevicesForTag(this.Host, "#Lights", false, out changeCount);
             tagsCache.GetTagsForDevice(this.Host, this.Sensor, false, out changeCount);
@@ -57,7 +57,7 @@ namespace AlbeRix.Tests
         [Fact]
         public void LinksApiCache_AsksThePeerOncePerInterval()
         {
-            var linksCache = new LinksApiCache(TimeSpan.FromMilliseconds(300));
+            var linksCache = new LinksApiCache(TimeSpan.FromSeconds(1));
             Assert.False(linksCache.CpsLinksExists(this.Host));
             Assert.Null(linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, true, false));
 
@@ -69,7 +69,7 @@ namespace AlbeRix.Tests
             linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, false, true);
             Assert.Equal(2, peer.Asked);
 
-            Thread.Sleep(400);
+            Thread.Sleep(1200);
             linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, true, false);
             Assert.Equal(3, peer.Asked);
         }

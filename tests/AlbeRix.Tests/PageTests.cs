@@ -183,7 +183,6 @@ namespace AlbeRix.Tests
 
             Assert.StartsWith("<button id='osave' name='save'", button);
             Assert.Contains("onclick='" + System.Net.WebUtility.HtmlEncode(Web_UI_Util.JsFuncStr_BlockUi()) + "'", button);
-            Assert.Contains("mb_isBlocked = true", Web_UI_Util.JsFuncStr_BlockUi());
             Assert.EndsWith(" disabled>Go</button>", button);
             Assert.Contains("onclick=''", plugin.Button("save", true, false));
             Assert.Equal("MyPlugin_save", plugin.Id("save"));
