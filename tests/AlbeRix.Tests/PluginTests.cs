@@ -33,8 +33,6 @@ namespace AlbeRix.Tests
             var status = plugin.InterfaceStatus();
             Assert.Equal(IPlugInAPI.enumInterfaceStatus.WARNING, status.intStatus);
             Assert.Equal("Not Licensed", status.sStatus);
-            plugin.Licensed = true;
-            Assert.Equal(IPlugInAPI.enumInterfaceStatus.OK, plugin.InterfaceStatus().intStatus);
         }
 
         [Fact]

@@ -32,8 +32,6 @@ namespace AlbeRix.Tests
 
         protected override string GetName() => this.name;
 
-        public bool Licensed { set { this.IsLicensed = value; } }
-
         public TimerCallbackResult AddTimer(int frequency, TimerCallback callback, bool enabled = true) => this.AddTimerCallback(frequency, callback, enabled);
 
         public bool RemoveTimer(TimerCallbackResult timer) => this.RemoveTimerCallback(timer);
