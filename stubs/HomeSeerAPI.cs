@@ -73,9 +73,7 @@ namespace HomeSeerAPI
         {
             OK = 0,
             INFO = 1,
-            WARNING = 2,
-            CRITICAL = 3,
-            FATAL = 4
+            WARNING = 2
         }
 
         public class strInterfaceStatus
@@ -103,7 +101,6 @@ namespace HomeSeerAPI
     public class Pair
     {
         public string Name { get; set; }
-        public object Value { get; set; }
     }
 
     public class WebPageDesc
