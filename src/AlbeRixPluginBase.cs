@@ -1223,7 +1223,7 @@ namespace AlbeRix
                                             // These are the device properties that can affect tag
                                             // rules. Only these trigger a full ApplyTags;
                                             // value-only or display changes skip it.
-                                            const DeviceChange cVirtualDeviceChanges = DeviceChange.Name | DeviceChange.Location1 | DeviceChange.Location2 | DeviceChange.Interface | DeviceChange.Address | DeviceChange.DeviceType | DeviceChange.AssociatedDevices | DeviceChange.UserNote | DeviceChange.Tags | DeviceChange.ExcludedTags;
+                                            const DeviceChange cVirtualDeviceChanges = DeviceChange.Name | DeviceChange.Location1 | DeviceChange.Location2 | DeviceChange.Interface | DeviceChange.Address | DeviceChange.DeviceType | DeviceChange.DeviceTypeString | DeviceChange.AssociatedDevices | DeviceChange.UserNote | DeviceChange.Tags | DeviceChange.ExcludedTags;
                                             if ((updateResult & cVirtualDeviceChanges) != 0)
                                             {
                                                 // This may be updating tags.

@@ -238,11 +238,10 @@ namespace AlbeRix
 						{
 							if (c.SingleRangeEntry && c.Range != null)
 							{
-								// A range counts as the whole-number span between its floored
-								// ends. For example, 0.5 to 10.2 counts 10. Because the end itself
-								// is not added, this is one less than the inclusive count of whole
-								// values in the range.
-								count += (int) Math.Abs(Math.Floor(c.Range.RangeEnd) - Math.Floor(c.Range.RangeStart));
+								// A range counts the whole numbers between its floored ends, both
+								// ends included, as AllControls lists them. For example, 1 to 99
+								// counts 99.
+								count += (int) Math.Abs(Math.Floor(c.Range.RangeEnd) - Math.Floor(c.Range.RangeStart)) + 1;
 							}
 							else
 							{

@@ -547,9 +547,9 @@ namespace AlbeRix
         }
 
         /// <summary>
-        /// Returns the cached controls and rebinds them to the given host. When nothing is cached,
-        /// a lazy on-demand placeholder is created, but only if a host is given. Otherwise null is
-        /// returned.
+        /// Returns the cached controls, rebinds them to the given host and expires what is older
+        /// than expirationTime. When nothing is cached, a lazy on-demand placeholder is created,
+        /// but only if a host is given. Otherwise null is returned.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public ControlInfo GetControls(IHSApplication Hs, TimeSpan expirationTime)
@@ -562,6 +562,8 @@ namespace AlbeRix
             else
             {
                 Controls.HSApplication = Hs;
+                // MaxValue means "don't expire".
+                if (expirationTime != TimeSpan.MaxValue) Controls.Expire(expirationTime);
             }
 
             return Controls;
@@ -775,8 +777,7 @@ namespace AlbeRix
                 tmpFull.Append(locationA);
                 tmpFull.Append(']');
 
-                // When locationB is empty, LocationName starts with ", ".
-                tmpLoc.Append(", ");
+                if (tmpLoc.Length > 0) tmpLoc.Append(", ");
                 tmpLoc.Append(locationA);
             }
 

@@ -180,7 +180,7 @@ namespace AlbeRix
             if (readDevicesEnum != ReadDevicesEnum.PreRead) // Remote doesn't have same state as local
                 return dataList;
             dataList.Add((int)ReadDevicesStatus);
-            dataList.Add(trackDeviceValues);
+            dataList.Add(this.TrackDeviceValues);
             if ((ReadDevicesStatus == ReadDevicesStatusEnum.EnumerationComplete && readControlsEnum == ReadControlsEnum.OnDemmand) || ReadDevicesStatus == ReadDevicesStatusEnum.LoadingControlsComplete) // Requestor Can load devices
                 if (this.SaveToCache())
                     dataList.Add(BuildCacheFileName(@"Data", DeviceInfoCache.CacheFileName, false));
@@ -699,6 +699,7 @@ namespace AlbeRix
                     this.devicesInfos = tempDevicesInfos;
                     this.virtualDevicesInfos = tempVirtualDevicesInfos;
                     this.tagsToVirtualDevices = tempTagsToVirtualDevices;
+                    this.UpdateDeviceFullNames();
                 }
             }
 
@@ -1318,7 +1319,7 @@ namespace AlbeRix
             DeviceChange deviceChange = deviceInfo.UpdateDevice(plugin, HsApplication, dv, tagPrefix, PreReadControls, changeDescription, ref newUserNotes);
             if (deviceChange != DeviceChange.None)
             {
-                if ((deviceChange & (DeviceChange.Name | DeviceChange.Location1 | DeviceChange.Location2 | DeviceChange.DeviceType | DeviceChange.Relationships)) != DeviceChange.None)
+                if ((deviceChange & (DeviceChange.Name | DeviceChange.Location1 | DeviceChange.Location2 | DeviceChange.DeviceType | DeviceChange.DeviceTypeString | DeviceChange.Relationships)) != DeviceChange.None)
                     deviceInfo.BuildFullName(this, this.bUseLocation2, this.bLocationFirst);
                 ChangeCount++;
                 cacheDirty = true;

@@ -21,6 +21,7 @@ namespace AlbeRix.Tests
 
             Assert.Equal(5, cache.Devices.Count);
             Assert.Equal("Lamp", cache.GetParentDeviceInfo(this.LampPower).Name);
+            Assert.Equal("[Living] (Lamp) Power", cache.GetDeviceInfo(this.LampPower).DecoratedFullName);
             Assert.Equal("Temperature", cache.GetParentDeviceInfo(this.Sensor).Name);
             Assert.Equal(this.LampEnergy, cache.GetDeviceInfo(this.Lamp).GetChildDevice(cache, "Meter").ReferenceId);
             Assert.Null(cache.GetDeviceInfo(this.Lamp).GetChildDevice(cache, "Sensor"));
@@ -39,7 +40,7 @@ namespace AlbeRix.Tests
         [Theory]
         [InlineData("True", "False", "Ground Living Lamp Power", "[Ground, Living] (Lamp) Power", "Ground, Living")]
         [InlineData("True", "True", "Living Ground Lamp Power", "[Living, Ground] (Lamp) Power", "Living, Ground")]
-        [InlineData("False", "True", "Living Lamp Power", "[Living] (Lamp) Power", ", Living")]
+        [InlineData("False", "True", "Living Lamp Power", "[Living] (Lamp) Power", "Living")]
         public void Names_FollowLocationSettings(string useLocation2, string locationFirst, string fullName, string decorated, string locationName)
         {
             var plugin = this.Start();
@@ -83,7 +84,7 @@ namespace AlbeRix.Tests
             controls.Expire(TimeSpan.Zero);
 
             Assert.Equal(new[] { "Off", "On", "Dim 1%" }, Labels(controls.SingleRangeControls));
-            Assert.Equal(4, controls.ControlCount);
+            Assert.Equal(5, controls.ControlCount);
             Assert.Equal(new[] { "Off", "On", "Dim 1%", "Dim 2%", "Dim 3%" }, Labels(controls.AllControls));
             Assert.Equal(5, controls.ControlCount);
             Assert.Equal(3, controls.PairCount);
@@ -128,6 +129,9 @@ namespace AlbeRix.Tests
             var list = cache.BuildStatusListForDevices(new HashSet<int> { this.Kitchen, this.Sensor }, TimeSpan.Zero);
             Assert.Equal(new[] { "Off", "On", "Auto", "Dim 1%", "Dim 2%", "Dim 3%" }, list.Select(p => p.Key));
             Assert.Empty(cache.BuildStatusListForDevices(new HashSet<int>(), TimeSpan.Zero));
+            this.Host.DeviceVSP_ClearAll(this.Sensor, true);
+            this.Host.DeviceVSP_AddPair(this.Sensor, new VSPair(ePairStatusControl.Status) { Value = 5, Status = "Eco" });
+            Assert.Equal("Eco", cache.BuildStatusListForDevices(new HashSet<int> { this.Sensor }, TimeSpan.Zero).Single().Key);
             Assert.Equal(new[] { "Off", "On", "Dim 1%", "Dim 2%", "Dim 3%" }, cache.GetControlsForTag("Lights", false).Select(p => p.Key));
             Assert.Equal(new[] { "Off", "On", "Dim 1%" }, cache.GetControlsForTag("Lights", true).Select(p => p.Key));
             Assert.Empty(cache.GetControlsForTag("Climate", true));
@@ -158,7 +162,8 @@ namespace AlbeRix.Tests
         public void Peer_AnswersWithItsCache_AndAStartClonesIt()
         {
             var peer = this.Start(new PeerPlugin("Rendaren Tags"));
-            var answer = peer.PluginFunction("GetDeviceInfoCache", new object[] { 3L, 20190122000001L, (int)ReadControlsEnum.OnDemmand, (int)ReadDevicesEnum.PreRead, true });
+            var answer = peer.PluginFunction("GetDeviceInfoCache", new object[] { 3L, 20190122000001L, (int)ReadControlsEnum.OnDemmand, (int)ReadDevicesEnum.PreRead, false });
+            Assert.Equal(true, ((IList<object>)answer)[3]);
             Assert.Equal(Path.Combine("Data", "RendarenTags", DeviceInfoCache.CacheFileName), ((IList<object>)answer)[4]);
             Assert.Equal(2, peer.GetDeviceInfoCache(3, 1, 0).Count);
             Assert.Single(peer.GetDeviceInfoCache(4, 1, 0));

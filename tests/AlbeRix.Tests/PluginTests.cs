@@ -139,10 +139,17 @@ namespace AlbeRix.Tests
         [Fact]
         public void DeviceChange_OfNoteTags_ReachesOnTagsChanged()
         {
-            var plugin = this.Start();
+            var plugin = new TestPlugin(NewName());
+            this.Host.SaveINISetting("Tags", "Tag1", "Heaters", plugin.IniFileName());
+            this.Host.SaveINISetting("Rules", "Tag1_Rule_1_1", "DeviceType,Exact,False,Heater", plugin.IniFileName());
+            this.Start(plugin);
             this.Host.ChangeDevice(this.Sensor, d => d.UserNote = "#Climate #Lights", "UserNote");
             Assert.Equal(new[] { "TagsChanged " + this.Sensor + " Climate,Lights", "DeviceModified " + this.Sensor + " UserNote, Tags" }, plugin.CallsSnapshot());
             Assert.Contains(this.Sensor, plugin.DeviceInfoCache.GetDevicesForTag("Lights"));
+
+            this.Host.ChangeDevice(this.Sensor, d => d.DeviceTypeString = "Heater", "Dev_Type_String");
+            Assert.Equal(new[] { this.Sensor }, plugin.DeviceInfoCache.GetDevicesForTag("Heaters"));
+            Assert.Equal("[Bedroom] Temperature {Heater}", plugin.DeviceInfoCache.GetDeviceInfo(this.Sensor).DecoratedFullNameAndType);
         }
 
         [Theory]
