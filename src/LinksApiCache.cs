@@ -10,12 +10,12 @@ namespace AlbeRix
         private PluginAccess cpsLinks;
         private DateTime lastExistsTime;
         private bool lastExistsResult;
-        private Dictionary<int, Tuple<IList<object>, DateTime>> cachedCrossLinkedPeers;
+        private Dictionary<Tuple<int, bool>, Tuple<IList<object>, DateTime>> cachedCrossLinkedPeers;
 
         public LinksApiCache(TimeSpan updateInterval)
         {
             this.updateInterval = updateInterval;
-            cachedCrossLinkedPeers = new Dictionary<int, Tuple<IList<object>, DateTime>>();
+            cachedCrossLinkedPeers = new Dictionary<Tuple<int, bool>, Tuple<IList<object>, DateTime>>();
             lastExistsTime = DateTime.MinValue;
             lastExistsResult = false;
         }
@@ -65,24 +65,27 @@ namespace AlbeRix
 
         public IList<object> GetCrossLinkedPeers(IHSApplication hsApplication, int deviceRef, bool applySquelch, bool forceRefresh)
         {
+            // The peer's answer depends on both arguments, so entries are kept per device and
+            // applySquelch.
+            var key = Tuple.Create(deviceRef, applySquelch);
             if (!forceRefresh)
             {
                 lock (cachedCrossLinkedPeers)
                 {
-                    if (cachedCrossLinkedPeers.ContainsKey(deviceRef))
+                    if (cachedCrossLinkedPeers.ContainsKey(key))
                     {
                         // Math.Abs makes an entry stamped in the future (after a clock change)
                         // also count as fresh while within the interval. An entry exactly
                         // updateInterval old is already stale.
-                        if (Math.Abs((DateTime.UtcNow - cachedCrossLinkedPeers[deviceRef].Item2).TotalSeconds) < updateInterval.TotalSeconds)
+                        if (Math.Abs((DateTime.UtcNow - cachedCrossLinkedPeers[key].Item2).TotalSeconds) < updateInterval.TotalSeconds)
                         {
-                            return cachedCrossLinkedPeers[deviceRef].Item1;
+                            return cachedCrossLinkedPeers[key].Item1;
                         }
                         else
                         {
                             // Stale entries are dropped here, so a later failed lookup returns
                             // null rather than an old list.
-                            cachedCrossLinkedPeers.Remove(deviceRef);
+                            cachedCrossLinkedPeers.Remove(key);
                         }
                     }
                 }
@@ -109,7 +112,7 @@ namespace AlbeRix
                 var cachedPeersWithTimestamp = new Tuple<IList<object>, DateTime>((IList<object>)cachedPeers, DateTime.UtcNow);
                 lock (cachedCrossLinkedPeers)
                 {
-                    cachedCrossLinkedPeers[deviceRef] = cachedPeersWithTimestamp;
+                    cachedCrossLinkedPeers[key] = cachedPeersWithTimestamp;
                 }
                 return cachedPeersWithTimestamp.Item1;
             }

@@ -116,20 +116,20 @@ namespace AlbeRix {
 
             // Once a larger unit has been written, the smaller ones are always written, even when
             // zero, so the output never skips a unit in the middle. 1 day 0 hours 5 seconds gives
-            // "1d, 0h, 0m, 5s", and 5 seconds alone gives "5s".
+            // "1d, 0h, 0m, 5s", and 5 seconds alone gives "5s". Text the caller appended earlier
+            // does not count as a larger unit.
+            var start = html.Length;
             if (timeSpan.Days > 0)
             {
                 html.Append(timeSpan.Days);
                 html.Append("d, ");
             }
-            // This length test also counts text the caller appended earlier, so a builder that is
-            // already non-empty always gets hours and minutes.
-            if (html.Length > 0 || (timeSpan.Hours > 0))
+            if (html.Length > start || (timeSpan.Hours > 0))
             {
                 html.Append(timeSpan.Hours);
                 html.Append("h, ");
             }
-            if (html.Length > 0 || (timeSpan.Minutes > 0))
+            if (html.Length > start || (timeSpan.Minutes > 0))
             {
                 html.Append(timeSpan.Minutes);
                 html.Append("m, ");

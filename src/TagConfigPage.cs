@@ -1076,7 +1076,7 @@ namespace AlbeRix
             }
             else if (modifiedBefore != editorRules.Modified)
             {
-                divToUpdate.Add("divConfigButtons", BuildConfigButtons(isAdmin));
+                UpdateDiv("divConfigButtons", BuildConfigButtons(isAdmin));
             }
 
             return postBackProc(PageName, data, user, userRights);
@@ -1091,7 +1091,7 @@ namespace AlbeRix
             try
             {
                 editorDeviceInfoCache.ApplyTags(editorRules, true, false);
-                divToUpdate.Add("div" + BuildElementName("RuleEditor", tag),
+                UpdateDiv("div" + BuildElementName("RuleEditor", tag),
                     BuildRuleEditorSlideOpen(isAdmin, tag, editorRules.RulesForTag(tag), allowVirtualDevices && editorDeviceInfoCache.GetVirtualDevicesForTag(tag).Count > 0, out _));
                 return false;
             }

@@ -52,14 +52,14 @@ namespace AlbeRix
                             formatter.Serialize(gz, obj);
                         }
 
-                        return ms.GetBuffer();
+                        return ms.ToArray();
                     }
                     else
                     {
                         var formatter = new BinaryFormatter();
                         formatter.Serialize(ms, obj);
 
-                        return ms.GetBuffer();
+                        return ms.ToArray();
                     }
                 }
             }
@@ -131,6 +131,9 @@ namespace AlbeRix
 
         public static void WriteInfoLog(AlbeRixPluginBase plugin, AlbeRixPluginBase.LogLevels logLevel, string format, params object[] args)
         {
+            if (logLevel == AlbeRixPluginBase.LogLevels.Inherit)
+                logLevel = plugin.LogLevel == AlbeRixPluginBase.LogLevels.Inherit ? AlbeRixPluginBase.LogLevels.Info : plugin.LogLevel;
+
             if (logLevel > AlbeRixPluginBase.LogLevels.Info)
                 return;
 
@@ -182,7 +185,7 @@ namespace AlbeRix
             if (logLevel > AlbeRixPluginBase.LogLevels.Exceptions)
                 return;
 
-            WriteErrorLog(plugin, format, args);
+            WriteLog(plugin, "Error", format, args);
             WriteException(plugin, ex);
         }
 

@@ -66,12 +66,14 @@ namespace AlbeRix.Tests
             Assert.Equal(new object[] { this.Kitchen + 1000, true }, linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, true, false));
             linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, true, false);
             Assert.Equal(1, peer.Asked);
-            linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, false, true);
+            Assert.Equal(new object[] { this.Kitchen + 1000, false }, linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, false, false));
             Assert.Equal(2, peer.Asked);
+            linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, false, true);
+            Assert.Equal(3, peer.Asked);
 
             Thread.Sleep(1200);
             linksCache.GetCrossLinkedPeers(this.Host, this.Kitchen, true, false);
-            Assert.Equal(3, peer.Asked);
+            Assert.Equal(4, peer.Asked);
         }
     }
 }

@@ -45,6 +45,16 @@ namespace AlbeRix.Tests
         public void Page_GroupDescriptionReplacesTheTagWord()
         {
             Assert.Contains(">Add a new Scene</button>", this.OpenPage("Scene"));
+            this.Post("text=Porch&data=");
+            this.Page();
+            this.Post("MatchCriteria_1_1_Porch=Lamp");
+            this.Post("Save=submit");
+            this.Page();
+
+            string update = this.Post("MatchCriteria_1_1_Porch=Kitchen");
+            Assert.Contains("div|divRuleEditor_0_0_Porch|", update);
+            Assert.Contains("div|divConfigButtons|", update);
+            Assert.DoesNotContain("#Tag", update);
         }
 
         [Fact]
@@ -211,7 +221,7 @@ namespace AlbeRix.Tests
         [InlineData("", 1, 0, 0, 5, "1d, 0h, 0m, 5s")]
         [InlineData("", 0, 2, 0, 0, "2h, 0m, 0s")]
         [InlineData("", 0, 0, 3, 0, "3m, 0s")]
-        [InlineData("in ", 0, 0, 0, 5, "in 0h, 0m, 5s")]
+        [InlineData("in ", 0, 0, 0, 5, "in 5s")]
         public void TimeSpanDescription_NeverSkipsAUnit(string before, int days, int hours, int minutes, int seconds, string expected)
         {
             Assert.Equal(expected, SharedUi.AddTimeSpanDescription(new StringBuilder(before), new TimeSpan(days, hours, minutes, seconds)).ToString());

@@ -32,7 +32,13 @@ namespace AlbeRix.Tests
             var rules = new TagRules();
             rules.AllRules["Lights"] = new List<IList<TagRule>> { new List<TagRule> { new TagRule("a,b", TagRuleMatchLocation.Name, TagRuleMatchType.Contains, true) } };
 
-            var back = Utilities.Deserialize<TagRules>(plugin, Utilities.Serialize(plugin, rules, gzip), gzip);
+            byte[] data = Utilities.Serialize(plugin, rules, gzip);
+            var back = Utilities.Deserialize<TagRules>(plugin, data, gzip);
+            // Only the written bytes: the formatter's closing record, or gzip's trailer holding the plain length.
+            if (gzip)
+                Assert.Equal(Utilities.Serialize(plugin, rules).Length, BitConverter.ToInt32(data, data.Length - 4));
+            else
+                Assert.Equal(0x0B, data[data.Length - 1]);
             var clone = Utilities.DeepClone(rules);
 
             Assert.Equal("Name,Contains,True,a,b", back.RulesForTag("LIGHTS")[0][0].ToIniString());
@@ -51,7 +57,7 @@ namespace AlbeRix.Tests
         {
             var plugin = this.Register(new TestPlugin("Log Plugin") { LogLevel = level });
             Utilities.WriteDebugLog(plugin, "d{0}", 1);
-            Utilities.WriteInfoLog(plugin, "i{0}", 2);
+            Utilities.WriteInfoLog(plugin, AlbeRixPluginBase.LogLevels.Inherit, "i{0}", 2);
             Utilities.WriteWarningLog(plugin, "w{0}", 3);
             Utilities.WriteErrorLog(plugin, "e{0}", 4);
             var expected = new Dictionary<string, string> { ["Debug"] = "Log Plugin Debug: d1", ["Info"] = "Log Plugin: i2", ["Warning"] = "Log Plugin Warning: w3", ["Error"] = "Log Plugin Error: e4" };
@@ -61,7 +67,7 @@ namespace AlbeRix.Tests
         [Fact]
         public void WriteExceptionLog_LogsAndAppendsToTheExceptionFile()
         {
-            var plugin = this.Register(new TestPlugin("Failing Plugin"));
+            var plugin = this.Register(new TestPlugin("Failing Plugin") { LogLevel = AlbeRixPluginBase.LogLevels.Exceptions });
             File.Delete("FailingPluginException.txt");
             Utilities.WriteExceptionLog(plugin, new InvalidOperationException("boom"), "while {0}", "testing");
 
