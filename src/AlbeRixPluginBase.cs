@@ -508,14 +508,18 @@ namespace AlbeRix
 
         protected TimerCallbackResult AddTimerCallback(int frequencyInSeconds, System.Threading.TimerCallback timerCallback, bool enabled = true)
         {
+            TimerCallbackResult result;
             lock (this.sequenceTimerLock)
             {
                 // The callback is created and added while holding sequenceTimerLock, so
                 // OncePerSecond never enumerates timerCallbacks while this change is in progress.
-                var result = new TimerCallbackResult(this, frequencyInSeconds, timerCallback, enabled);
+                result = new TimerCallbackResult(this, frequencyInSeconds, timerCallback, enabled);
                 this.timerCallbacks.Add(result);
-                return result;
             }
+            // The check made by the Enabled setter ran before the callback was in the list, so
+            // the timers are checked again now that it is, outside the lock.
+            this.CheckTimers();
+            return result;
         }
 
         protected bool RemoveTimerCallback(TimerCallbackResult timerCallbackResult)
@@ -538,9 +542,10 @@ namespace AlbeRix
             bool atLeastOneEnabled = false;
             // TryEnter is used instead of lock because another thread, usually the timer thread
             // inside OncePerSecond, may hold sequenceTimerLock for a long time. Waiting here could
-            // block the caller, so the recheck is deferred instead. Monitor is reentrant, so a
-            // call on the thread that already holds the lock gets in directly.
-            if (Monitor.TryEnter(this.sequenceTimerLock))
+            // block the caller, so the recheck is deferred instead. A call on the thread that
+            // already holds the lock, such as a timer callback, is deferred too, because
+            // StopTimer would wait there for the running tick to finish.
+            if (!Monitor.IsEntered(this.sequenceTimerLock) && Monitor.TryEnter(this.sequenceTimerLock))
             {
                 try
                 {

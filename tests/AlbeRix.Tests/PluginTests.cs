@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using HomeSeerAPI;
 using HomeSeerAPI.Enums;
 using Scheduler.Classes;
@@ -263,21 +265,43 @@ namespace AlbeRix.Tests
         public void Timers_FireEveryNthSecondUntilDisabledOrRemoved()
         {
             var plugin = this.Register(new TestPlugin(NewName()));
-            int everyTwo = 0, everyOne = 0, everyTwoAtFour = -1;
-            var two = plugin.AddTimer(2, o => Interlocked.Increment(ref everyTwo));
-            var one = plugin.AddTimer(0, o => { if (Interlocked.Increment(ref everyOne) == 4) everyTwoAtFour = everyTwo; });
+            int everyOne = 0;
+            var twoSawOne = new List<int>();
+            var one = plugin.AddTimer(0, o => Interlocked.Increment(ref everyOne));
             Assert.Equal(1, one.Frequency);
+            WaitUntil(() => everyOne >= 1);
 
-            WaitUntil(() => everyOne >= 4);
-            Assert.Equal(2, everyTwoAtFour);
+            // The first callback fires every second, so it counts the seconds the second one sees.
+            var two = plugin.AddTimer(2, o => twoSawOne.Add(everyOne));
+            WaitUntil(() => twoSawOne.Count >= 2);
 
             one.Enabled = false;
             two.Enabled = false;
-            int stoppedAt = everyOne + everyTwo;
+            int stoppedAt = everyOne + twoSawOne.Count;
             Thread.Sleep(2500);
-            Assert.Equal(stoppedAt, everyOne + everyTwo);
+            Assert.Equal(stoppedAt, everyOne + twoSawOne.Count);
+            Assert.All(twoSawOne, seconds => Assert.Equal(0, seconds % 2));
             Assert.True(plugin.RemoveTimer(two));
             Assert.False(plugin.RemoveTimer(two));
+        }
+
+        [Fact]
+        public void Timers_ACallbackDisablingItself_LetsThePluginShutDown()
+        {
+            // Not this.Register: a plug-in that hangs must not hang the cleanup as well.
+            var plugin = new TestPlugin(NewName(), backgroundEvents: true);
+            this.Host.RegisterPlugin(plugin);
+            plugin.InitIO("");
+            WaitUntil(() => plugin.IsInitialized);
+            int calls = 0;
+            AlbeRixPluginBase.TimerCallbackResult self = null;
+            self = plugin.AddTimer(1, o => { Interlocked.Increment(ref calls); self.Enabled = false; }, false);
+            self.Enabled = true;
+
+            WaitUntil(() => calls == 1);
+            Assert.True(Task.Run(plugin.ShutdownIO).Wait(10000));
+            Assert.Equal(1, calls);
+            Directory.Delete(Path.GetDirectoryName(CacheFile(plugin)), true);
         }
     }
 
