@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using HomeSeerAPI;
 using HomeSeerAPI.Enums;
 using Scheduler.Classes;
@@ -299,7 +298,9 @@ namespace AlbeRix.Tests
             self.Enabled = true;
 
             WaitUntil(() => calls == 1);
-            Assert.True(Task.Run(plugin.ShutdownIO).Wait(10000));
+            var shutdown = new Thread(plugin.ShutdownIO) { IsBackground = true };
+            shutdown.Start();
+            Assert.True(shutdown.Join(10000));
             Assert.Equal(1, calls);
             Directory.Delete(Path.GetDirectoryName(CacheFile(plugin)), true);
         }
