@@ -495,12 +495,12 @@ namespace AlbeRix
 
             internal TimerCallbackResult(AlbeRixPluginBase plugin, int frequencyInSeconds, System.Threading.TimerCallback timerCallback, bool enabled)
             {
-                // Plugin must be assigned before Enabled, because the Enabled setter calls
-                // Plugin.CheckTimers.
+                // The field is set rather than Enabled, whose setter would check the timers before
+                // AddTimerCallback has put this callback in the list; AddTimerCallback checks after.
                 this.Plugin = plugin;
                 this.Frequency = frequencyInSeconds;
                 this.TimerCallback = timerCallback;
-                this.Enabled = enabled;
+                this._Enabled = enabled;
             }
         }
 
@@ -516,8 +516,8 @@ namespace AlbeRix
                 result = new TimerCallbackResult(this, frequencyInSeconds, timerCallback, enabled);
                 this.timerCallbacks.Add(result);
             }
-            // The check made by the Enabled setter ran before the callback was in the list, so
-            // the timers are checked again now that it is, outside the lock.
+            // The timers are checked once the callback is in the list, outside the lock, so the
+            // check is not deferred as one made from inside a timer tick is.
             this.CheckTimers();
             return result;
         }
