@@ -160,6 +160,8 @@ namespace AlbeRix
                     catch { }
 
                     var result = this.DeviceInfoCache.LoadFromCache(this.HS, appStarting, this.DeviceInfoCache.PreReadDevices == ReadDevicesEnum.PreRead);
+                    // The work items keep the token, since ShutdownIO sets the source to null.
+                    var token = this.CancellationTokenSource.Token;
 
                     switch (result)
                     {
@@ -171,22 +173,22 @@ namespace AlbeRix
                             {
                                 // The work item may start after ShutdownIO has cancelled. In that
                                 // case no device read is started.
-                                if (this.CancellationTokenSource.Token.IsCancellationRequested)
+                                if (token.IsCancellationRequested)
                                     return;
-                                this.DeviceInfoCache.ReadDevices(this.CancellationTokenSource.Token, this.InternalInitializationStatus, this.DeviceInfoCache.PreReadDevices);
+                                this.DeviceInfoCache.ReadDevices(token, this.InternalInitializationStatus, this.DeviceInfoCache.PreReadDevices);
                             });
                             break;
                         default:
                             ThreadPool.QueueUserWorkItem(o =>
                             {
-                                if (this.CancellationTokenSource.Token.IsCancellationRequested)
+                                if (token.IsCancellationRequested)
                                     return;
                                 // With a usable cache, initialization is reported complete at once
                                 // using the cached device count, and the devices are then
                                 // refreshed in the background. With FullTrust, that refresh only
                                 // reads on demand.
                                 this.InternalInitializationStatus(ReadDevicesStatusEnum.EnumerationComplete, this.DeviceInfoCache.Devices.Count, 0, null);
-                                this.DeviceInfoCache.ReadDevices(this.CancellationTokenSource.Token, this.InternalBackgroundInitializationStatus, result == CacheStateEnum.FullTrust ? ReadDevicesEnum.OnDemmand : this.DeviceInfoCache.PreReadDevices);
+                                this.DeviceInfoCache.ReadDevices(token, this.InternalBackgroundInitializationStatus, result == CacheStateEnum.FullTrust ? ReadDevicesEnum.OnDemmand : this.DeviceInfoCache.PreReadDevices);
                             });
                             break;
                     }
@@ -1602,7 +1604,7 @@ namespace AlbeRix
 
                 // Exceptions from either handler are logged, and an empty string is returned
                 // instead.
-                base.PostBackProc(page, data, user, userRights);
+                return base.PostBackProc(page, data, user, userRights);
             }
             catch (Exception ex)
             {

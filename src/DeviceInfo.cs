@@ -521,13 +521,16 @@ namespace AlbeRix
                             {
                                 var strippedTag = line.Substring(tagPrefix.Length);
                                 if (plugin.IsValidTagName(tagPrefix, strippedTag))
-                                    if (ExcludedTags == null || !ExcludedTags.Contains(strippedTag))
+                                    if (!newExcludedTags.Contains(strippedTag))
                                     {
                                         if (ReferenceEquals(newTags, EMPTY_SET_STRING))
                                             newTags = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                                         newTags.Add(strippedTag);
                                     }
                             }
+
+                    // An exclusion later in the note drops the tag as well.
+                    newTags.ExceptWith(newExcludedTags);
                 }
 
                 if (!Compare.CompareItems(Tags, newTags))
@@ -780,6 +783,8 @@ namespace AlbeRix
                 if (tmpLoc.Length > 0) tmpLoc.Append(", ");
                 tmpLoc.Append(locationA);
             }
+            else if (tmpFull.Length > 0)
+                tmpFull.Append(']');
 
             var name = Name;
             // For a child device, the first known associated device decorates the name. If the

@@ -437,6 +437,8 @@ namespace AlbeRix
                 LastDiskCacheWrite = DateTime.UtcNow;
                 cacheDirty = false;
             }
+            else
+                cacheDirty = true;
             return saved;
         }
 
@@ -678,6 +680,7 @@ namespace AlbeRix
                 catch (Exception exception)
                 {
                     Utilities.WriteExceptionLog(this.plugin, exception, "Exception in Find_Create_Devices/Enumerator");
+                    return;
                 }
             }
             else if (preReadDevicesOverride == ReadDevicesEnum.OnDemmand)
@@ -1158,7 +1161,7 @@ namespace AlbeRix
             {
                 if (GetVirtualDevicesForTag(tag).Count == 0)
                     return;
-                tagsToVirtualDevices[tag] = EMPTY_SET_INT;
+                tagsToVirtualDevices[tag] = new HashSet<int>();
             }
         }
 
@@ -1226,7 +1229,7 @@ namespace AlbeRix
                 }
                 return AddDevice(plugin.HsApplication, dv);
             }
-            catch { return null; }
+            catch (Exception e) { Utilities.WriteExceptionLog(plugin, e, "AddDevice"); return null; }
         }
 
         internal DeviceInfo AddDevice(HomeSeerAPI.IHSApplication HsApplication, DeviceClass dv)

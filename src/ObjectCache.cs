@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace AlbeRix
@@ -64,8 +65,8 @@ namespace AlbeRix
                 }
                 else
                 {
-                    // remove outdated cache entry
-                    cache.TryRemove(key, out oce);
+                    // remove outdated cache entry, unless another thread has put a fresh one
+                    cache.TryRemove(new KeyValuePair<string, ObjectCacheEntry<T>>(key, oce));
                 }
             }
             o = default(T);

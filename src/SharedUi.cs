@@ -30,7 +30,7 @@ namespace AlbeRix {
             {
                 sb.Append("<br><input name='text' value='" + System.Net.WebUtility.HtmlEncode(text) + "'>");
             } else {
-                sb.Append("<br><textarea name='text' rows='8' columns = '40''>" + System.Net.WebUtility.HtmlEncode(text) + "</textarea>");
+                sb.Append("<br><textarea name='text' rows='8' cols='40'>" + System.Net.WebUtility.HtmlEncode(text) + "</textarea>");
             }
             sb.Append(Scheduler.PageBuilderAndMenu.clsPageBuilder.FormEnd());
 

@@ -353,8 +353,9 @@ namespace AlbeRix
                 return PutPageInCache(user, userRights, queryString, editorTagsOpen, editorDeviceInfoCache.ChangeCount,
                     page);
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                Utilities.WriteExceptionLog(plugin, exception, "Error in GetWebPage");
                 return "error";
             }
         }
@@ -404,7 +405,7 @@ namespace AlbeRix
             {
                 var stb = new StringBuilder();
 
-                stb.Append("<tr><td colspan='5' class='tablecell_label'");
+                stb.Append("<tr><td colspan='5' class='tablecell_label'>");
 
                 var tab = new jqSlidingTab(BuildElementName("SlideRules", tag), PageName);
                 tab.toolTip = "Open to edit rules for this tag";
@@ -876,9 +877,8 @@ namespace AlbeRix
 
                     if (newTagRules != null) // Tag already exist append rules to list
                     {
-                        // This loop assumes the old tag had rules. If oldTagRules is null, the
-                        // loop would throw.
-                        foreach (IList<TagRule> ruleToAdd in oldTagRules)
+                        // A tag that comes only from notes has no rules to append.
+                        foreach (IList<TagRule> ruleToAdd in oldTagRules ?? new List<IList<TagRule>>())
                         {
                             newTagRules.Add(ruleToAdd);
                         }

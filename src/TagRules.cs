@@ -96,6 +96,13 @@ namespace AlbeRix
                 
                 foreach (var rulesList in tagRules.Value)
                 {
+                    // An empty list takes no number, so Load, which adds lists in order, still
+                    // finds a place for the lists after it.
+                    if (rulesList.Count == 0)
+                    {
+                        continue;
+                    }
+
                     int rulesIndex = 1;
                     foreach(var rule in rulesList)
                     {

@@ -125,15 +125,16 @@ namespace AlbeRix
                     return null;
                 }
 
-                // The shared entry is replaced outside the lock, so the count and dictionary below
-                // are read from this entry, not from the reply directly.
-                this.cachedGetTagsAndDevices = new Tuple<IList<object>, DateTime>((IList<object>)result, DateTime.UtcNow);
+                // The shared entry is replaced under the lock, and the count and dictionary below
+                // are read from this reply, so another caller's reply cannot mix in.
+                var tagsResult = new Tuple<IList<object>, DateTime>((IList<object>)result, DateTime.UtcNow);
                 lock (this)
                 {
-                    ChangeCount = (long)this.cachedGetTagsAndDevices.Item1[1];
+                    this.cachedGetTagsAndDevices = tagsResult;
                 }
 
-                return (Dictionary<string, ISet<int>>)this.cachedGetTagsAndDevices.Item1[0];
+                ChangeCount = (long)tagsResult.Item1[1];
+                return (Dictionary<string, ISet<int>>)tagsResult.Item1[0];
             }
             catch
             {

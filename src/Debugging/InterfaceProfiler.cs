@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 
 namespace AlbeRix.Debugging
@@ -40,11 +41,16 @@ namespace AlbeRix.Debugging
                 StartCallRecord(callRecord, null);
                 try
                 {
-                    // Any failure, including a missing property, returns false, so the dynamic
-                    // binder reports the member as unresolved instead of passing on the original
-                    // exception.
+                    // An exception thrown by the property itself is passed on. Any other
+                    // failure, such as a missing property, returns false, so the dynamic binder
+                    // reports the member as unresolved.
                     result = WrappedObject.GetType().GetProperty(binder.Name).GetValue(WrappedObject);
                     return true;
+                }
+                catch (TargetInvocationException ex)
+                {
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    throw;
                 }
                 catch
                 {
@@ -70,6 +76,11 @@ namespace AlbeRix.Debugging
                     WrappedObject.GetType().GetProperty(binder.Name).SetValue(WrappedObject, value);
                     return true;
                 }
+                catch (TargetInvocationException ex)
+                {
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    throw;
+                }
                 catch
                 {
                     return false;
@@ -91,9 +102,15 @@ namespace AlbeRix.Debugging
                 try
                 {
                     // Lookup is by name only, so an overloaded method name makes GetMethod throw,
-                    // and that call then fails as unresolved.
+                    // and that call then fails as unresolved. An exception thrown by the method
+                    // itself is passed on.
                     result = WrappedObject.GetType().GetMethod(binder.Name).Invoke(WrappedObject, args);
                     return true;
+                }
+                catch (TargetInvocationException ex)
+                {
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                    throw;
                 }
                 catch
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using HomeSeerAPI;
 using HomeSeerAPI.VSVGPairs;
 using Scheduler.Classes;
@@ -186,9 +187,27 @@ namespace AlbeRix.Tests
             Assert.Equal(CacheStateEnum.FullTrust, cache.LoadFromCache(this.Host, true, true));
             Assert.Equal(CacheStateEnum.PartialTrust, cache.LoadFromCache(this.Host, false, true));
             Assert.Equal(CacheStateEnum.Untrusted, cache.LoadFromCache(this.Host, false, false));
+
+            // HomeSeer fails on the third device: what was read so far neither replaces the cache nor is saved.
+            var devices = new FailingDevices();
+            devices.AddRange(new[] { this.Lamp, this.LampPower, this.Kitchen }.Select(r => (DeviceClass)this.Host.GetDeviceByRef(r)));
+            byte[] saved = File.ReadAllBytes(CacheFile(plugin));
+            cache.ReadDevices(CancellationToken.None, null, ReadDevicesEnum.PreRead, new clsDeviceEnumeration(devices));
+            Assert.Equal(5, cache.Devices.Count);
+            Assert.Equal(saved, File.ReadAllBytes(CacheFile(plugin)));
             cache.EnableDiskCache = false;
             Assert.False(cache.SaveToCache());
             Assert.Equal(CacheStateEnum.Unknown, cache.LoadFromCache(this.Host, false, true));
+        }
+
+        /// <summary>Devices that HomeSeer fails to hand out from the third on.</summary>
+        private class FailingDevices : List<DeviceClass>, IList<DeviceClass>
+        {
+            DeviceClass IList<DeviceClass>.this[int index]
+            {
+                get { return index < 2 ? this[index] : throw new InvalidOperationException("device read failed"); }
+                set { this[index] = value; }
+            }
         }
     }
 }

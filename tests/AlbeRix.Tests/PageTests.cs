@@ -36,6 +36,7 @@ namespace AlbeRix.Tests
             Assert.Contains("<title>" + this.plugin.Name + " Configuration</title>", page);
             Assert.Contains("<h2>#Lights</h2>", page);
             Assert.Contains("Kitchen Light", page);
+            Assert.Contains("<tr><td colspan='5' class='tablecell_label'><", page);
             Assert.DoesNotContain(" disabled", ButtonIn(page, "AddTag"));
             Assert.EndsWith(" disabled>Save Changes", ButtonIn(page, "Save"));
             Assert.EndsWith(" disabled>Add a new #Tag", ButtonIn(this.Page(0), "AddTag"));
@@ -120,6 +121,8 @@ namespace AlbeRix.Tests
             this.Page();
             this.Post("TagRename_0_0_Porch=Deck");
             Assert.Contains("<h2>#Deck</h2>", this.Page());
+            Assert.Equal("cmd|refresh|true\n", this.Post("TagRename_0_0_Climate=Deck"));
+            Assert.Contains("name='MatchCriteria_1_1_Deck'", this.Page());
 
             this.Post("DeleteRule_1_1_Deck=submit");
             this.Post("Save=submit");

@@ -331,6 +331,20 @@ namespace AlbeRix.Tests
         }
 
         [Fact]
+        public void Shutdown_BeforeTheQueuedStartupReadRuns_LetsItEndQuietly()
+        {
+            // The device read queued by InitIO must end quietly: an exception on its pool thread
+            // would end the test process.
+            for (int i = 0; i < 10; i++)
+            {
+                var plugin = this.Register(new TestPlugin(NewName()));
+                Assert.Equal("", plugin.InitIO(""));
+                plugin.ShutdownIO();
+            }
+            Thread.Sleep(500);
+        }
+
+        [Fact]
         public void SetDeviceValueAndString_UpdateCacheThenHomeSeer()
         {
             var plugin = this.Start(new TestPlugin(NewName(), trackDeviceValues: false));

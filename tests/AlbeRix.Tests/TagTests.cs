@@ -108,6 +108,7 @@ namespace AlbeRix.Tests
                 new List<TagRule> { R(L.ParentName, M.Wildcard, "L*") }
             };
             rules.AllRules["Empty"] = new List<IList<TagRule>>();
+            rules.AllRules["Porch"] = new List<IList<TagRule>> { new List<TagRule>(), new List<TagRule> { R(L.Name, M.Exact, "Lamp") } };
             rules.Save(plugin);
             this.Host.SaveINISetting("Tags", "Tag9", "bad name", plugin.IniFileName());
             this.Host.SaveINISetting("Rules", "Tag9_Rule_1_1", "Name,Exact,False,x", plugin.IniFileName());
@@ -118,7 +119,8 @@ namespace AlbeRix.Tests
             var loaded = new TagRules();
             loaded.Load(plugin, "#");
 
-            Assert.Equal(new[] { "Lights" }, loaded.AllRules.Keys);
+            Assert.Equal(new[] { "Lights", "Porch" }, loaded.AllRules.Keys);
+            Assert.Equal(new[] { "Name,Exact,False,Lamp" }, loaded.RulesForTag("Porch").Single().Select(r => r.ToIniString()));
             Assert.Equal(new[] { "Name,Contains,False,a,b", "Location1,Exact,True,Kitchen" }, loaded.RulesForTag("lights")[0].Select(r => r.ToIniString()));
             Assert.Equal(new[] { "ParentName,Wildcard,False,L*" }, loaded.RulesForTag("Lights")[1].Select(r => r.ToIniString()));
             Assert.Null(loaded.RulesForTag("Empty"));
@@ -157,6 +159,9 @@ namespace AlbeRix.Tests
             Assert.Equal(new[] { -1 }, cache.GetVirtualDevicesForTag("Climate"));
             cache.SetVirtualDeviceEnabledForTag("Climate", false);
             Assert.Empty(cache.GetVirtualDevicesForTag("Climate"));
+            int climateRef = this.Host.AddDevice(new DeviceClass { Name = "All Climate", Interface = plugin.Name, Address = "Climate" });
+            Assert.Equal(new[] { climateRef }, cache.GetVirtualDevicesForTag("Climate"));
+            Assert.Empty(cache.GetVirtualDevicesForTag("Nothing"));
         }
     }
 }
