@@ -240,14 +240,14 @@ namespace AlbeRix
             LockUpdates();
             try
             {
-                HashSet<string> plugins2 = new HashSet<string>(plugin.HsApplication.GetPluginsList(), StringComparer.OrdinalIgnoreCase);
+                HashSet<string> pluginNames = new HashSet<string>(plugin.HsApplication.GetPluginsList(), StringComparer.OrdinalIgnoreCase);
                 // apiVersion, serialVersionUID, PreReadControls, PreReadDevices, trackDeviceValues
-                object[] decline = new object[] { apiVersion, serialVersionUID, (int)PreReadControls, (int)PreReadDevices, TrackDeviceValues };
-                foreach (string plugin in plugins2)
+                object[] request = new object[] { apiVersion, serialVersionUID, (int)PreReadControls, (int)PreReadDevices, TrackDeviceValues };
+                foreach (string pluginName in pluginNames)
                 {
                     if (cancellationToken.IsCancellationRequested)
                         break;
-                    string[] parts = plugin.Split(':');
+                    string[] parts = pluginName.Split(':');
                     if (parts[0].Equals(this.plugin.PluginName))
                         continue;
                     if (!parts[0].StartsWith("Rendaren ", StringComparison.InvariantCultureIgnoreCase) &&
@@ -255,7 +255,7 @@ namespace AlbeRix
                         continue;
                     try
                     {
-                        object response = this.plugin.HsApplication.PluginFunction(parts[0], "", "GetDeviceInfoCache", decline);
+                        object response = this.plugin.HsApplication.PluginFunction(parts[0], "", "GetDeviceInfoCache", request);
                         if (response == null)
                             continue;
                         Dictionary<int, DeviceInfo> devicesInfo = CloneDeviceInfoCache(response);
@@ -834,16 +834,16 @@ namespace AlbeRix
 
             if (!editorMode)
             {
-                ISet<int> deviceRefserNeedingControls = new HashSet<int>();
+                ISet<int> deviceRefsNeedingControls = new HashSet<int>();
                 foreach (string tag in allTags)
                 {
-                    this.tagsToTriggers[tag] = BuildControlsForTag(tag, true, ref deviceRefserNeedingControls);
-                    this.tagsToActions[tag] = BuildControlsForTag(tag, false, ref deviceRefserNeedingControls);
-                    this.tagsToVsPairs[tag] = BuildPairsForTag(tag, ref deviceRefserNeedingControls);
+                    this.tagsToTriggers[tag] = BuildControlsForTag(tag, true, ref deviceRefsNeedingControls);
+                    this.tagsToActions[tag] = BuildControlsForTag(tag, false, ref deviceRefsNeedingControls);
+                    this.tagsToVsPairs[tag] = BuildPairsForTag(tag, ref deviceRefsNeedingControls);
                 }
                 foreach (DeviceInfo deviceInfo in this.Devices)
                 {
-                    if (deviceRefserNeedingControls.Contains(deviceInfo.ReferenceId))
+                    if (deviceRefsNeedingControls.Contains(deviceInfo.ReferenceId))
                     {
                         if (plugin.HsApplication != null)
                             deviceInfo.GetControls(plugin.HsApplication, TimeSpan.FromMinutes(15));
@@ -900,22 +900,22 @@ namespace AlbeRix
                         {
                             ISet<double> added = new HashSet<double>();
                             // Add single value ranges first (colliding single value range don't display and the GetStatusStrings don't include them)
-                            for (int howMany = 0; howMany < 2; howMany++)
+                            for (int pass = 0; pass < 2; pass++)
                             {
-                                bool singleValueRange = howMany == 0;
+                                bool singleValueRange = pass == 0;
 
-                                foreach (VSPair pair2 in vsPairs)
+                                foreach (VSPair statusPair in vsPairs)
                                 {
-                                    pair2.Render_Location.Row = 0;
-                                    pair2.Render_Location.Column = 0;
-                                    if (singleValueRange && Math.Abs(pair2.RangeStart - pair2.RangeEnd) > double.Epsilon)
+                                    statusPair.Render_Location.Row = 0;
+                                    statusPair.Render_Location.Column = 0;
+                                    if (singleValueRange && Math.Abs(statusPair.RangeStart - statusPair.RangeEnd) > double.Epsilon)
                                         continue;
-                                    if (!singleValueRange && Math.Abs(pair2.RangeStart - pair2.RangeEnd) < double.Epsilon)
+                                    if (!singleValueRange && Math.Abs(statusPair.RangeStart - statusPair.RangeEnd) < double.Epsilon)
                                         continue;
-                                    if (added.Contains(pair2.Value)) // Colliding single value range might make it through in the future
+                                    if (added.Contains(statusPair.Value)) // Colliding single value range might make it through in the future
                                         continue;
-                                    if (plugin.HsApplication.DeviceVSP_AddPair(deviceRef, pair2))
-                                        added.Add(pair2.Value);
+                                    if (plugin.HsApplication.DeviceVSP_AddPair(deviceRef, statusPair))
+                                        added.Add(statusPair.Value);
                                     else
                                         Console.WriteLine("AddPair failed");
                                 }
@@ -932,11 +932,11 @@ namespace AlbeRix
 
         private bool HasCountOfDevicesToTagsChanged(ref int count)
         {
-            int myValue = 0;
+            int tagCount = 0;
             foreach (KeyValuePair<int, ISet<string>> pair in devicesToAllTags)
-                myValue += pair.Value.Count;
-            bool changed = myValue != count;
-            count = myValue;
+                tagCount += pair.Value.Count;
+            bool changed = tagCount != count;
+            count = tagCount;
             return changed;
         }
 
@@ -951,13 +951,13 @@ namespace AlbeRix
             }
             if (set.Add(deviceReference))
                 changed = true;
-            ISet<string> set2 = null;
-            if (!devicesToAllTags.TryGetValue(deviceReference, out set2) || set2 == null)
+            ISet<string> deviceTags = null;
+            if (!devicesToAllTags.TryGetValue(deviceReference, out deviceTags) || deviceTags == null)
             {
-                set2 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                devicesToAllTags.Add(deviceReference, set2);
+                deviceTags = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                devicesToAllTags.Add(deviceReference, deviceTags);
             }
-            if (set2.Add(tag))
+            if (deviceTags.Add(tag))
                 changed = true;
             return changed;
         }
@@ -1318,8 +1318,8 @@ namespace AlbeRix
             if (deviceInfo == null)
                 return DeviceChange.None;
 
-            string newUserNotes = string.Empty;
-            DeviceChange deviceChange = deviceInfo.UpdateDevice(plugin, HsApplication, dv, tagPrefix, PreReadControls, changeDescription, ref newUserNotes);
+            string updateDeviceState = string.Empty;
+            DeviceChange deviceChange = deviceInfo.UpdateDevice(plugin, HsApplication, dv, tagPrefix, PreReadControls, changeDescription, ref updateDeviceState);
             if (deviceChange != DeviceChange.None)
             {
                 if ((deviceChange & (DeviceChange.Name | DeviceChange.Location1 | DeviceChange.Location2 | DeviceChange.DeviceType | DeviceChange.DeviceTypeString | DeviceChange.Relationships)) != DeviceChange.None)
@@ -1476,29 +1476,29 @@ namespace AlbeRix
             toreturn.Sort(
                     delegate (KeyValuePair<string, CAPIControl> s1, KeyValuePair<string, CAPIControl> s2)
                     {
-                        int s1number;
-                        int s2number;
-                        int endNumber;
-                        int endNumber2;
-                        int decimals1;
-                        int decimals2;
-                        bool decimalFirst1;
-                        bool decimalFirst2;
-                        bool s1HasNumber = Utilities.StringContainsNumber(s1.Key, out s1number, out endNumber, out decimals1, out decimalFirst1);
-                        bool s2HasNumber = Utilities.StringContainsNumber(s2.Key, out s2number, out endNumber2, out decimals2, out decimalFirst2);
+                        int s1NumericStart;
+                        int s2NumericStart;
+                        int s1NumericEnd;
+                        int s2NumericEnd;
+                        int s1Number;
+                        int s2Number;
+                        bool s1OnlyNumeric;
+                        bool s2OnlyNumeric;
+                        bool s1HasNumber = Utilities.StringContainsNumber(s1.Key, out s1NumericStart, out s1NumericEnd, out s1Number, out s1OnlyNumeric);
+                        bool s2HasNumber = Utilities.StringContainsNumber(s2.Key, out s2NumericStart, out s2NumericEnd, out s2Number, out s2OnlyNumeric);
                         if (s1HasNumber && s2HasNumber)
                         {
-                            if (decimalFirst1 && !decimalFirst2)
+                            if (s1OnlyNumeric && !s2OnlyNumeric)
                                 return 1;
-                            if (!decimalFirst1 && decimalFirst2)
+                            if (!s1OnlyNumeric && s2OnlyNumeric)
                                 return -1;
-                            string s1Minus = s1.Key.Remove(s1number, endNumber - s1number + 1);
-                            string s2Minus = s2.Key.Remove(s2number, endNumber2 - s2number + 1);
+                            string s1Minus = s1.Key.Remove(s1NumericStart, s1NumericEnd - s1NumericStart + 1);
+                            string s2Minus = s2.Key.Remove(s2NumericStart, s2NumericEnd - s2NumericStart + 1);
                             int comparison = string.Compare(s1Minus, s2Minus, StringComparison.InvariantCultureIgnoreCase);
                             if (comparison != 0)
                                 return comparison;
-                            if (s1number == s2number && decimals1 != decimals2)
-                                return decimals1 - decimals2;
+                            if (s1NumericStart == s2NumericStart && s1Number != s2Number)
+                                return s1Number - s2Number;
                             int lengthDiff = s1.Key.Length - s2.Key.Length;
                             if (lengthDiff != 0)
                                 return lengthDiff;
@@ -1573,29 +1573,29 @@ namespace AlbeRix
             toreturn.Sort(
                     delegate (KeyValuePair<string, VSPair> s1, KeyValuePair<string, VSPair> s2)
                     {
-                        int s1number;
-                        int s2number;
-                        int endNumber;
-                        int endNumber2;
-                        int decimals1;
-                        int decimals2;
-                        bool decimalFirst1;
-                        bool decimalFirst2;
-                        bool s1HasNumber = Utilities.StringContainsNumber(s1.Key, out s1number, out endNumber, out decimals1, out decimalFirst1);
-                        bool s2HasNumber = Utilities.StringContainsNumber(s2.Key, out s2number, out endNumber2, out decimals2, out decimalFirst2);
+                        int s1NumericStart;
+                        int s2NumericStart;
+                        int s1NumericEnd;
+                        int s2NumericEnd;
+                        int s1Number;
+                        int s2Number;
+                        bool s1OnlyNumeric;
+                        bool s2OnlyNumeric;
+                        bool s1HasNumber = Utilities.StringContainsNumber(s1.Key, out s1NumericStart, out s1NumericEnd, out s1Number, out s1OnlyNumeric);
+                        bool s2HasNumber = Utilities.StringContainsNumber(s2.Key, out s2NumericStart, out s2NumericEnd, out s2Number, out s2OnlyNumeric);
                         if (s1HasNumber && s2HasNumber)
                         {
-                            if (decimalFirst1 && !decimalFirst2)
+                            if (s1OnlyNumeric && !s2OnlyNumeric)
                                 return 1;
-                            if (!decimalFirst1 && decimalFirst2)
+                            if (!s1OnlyNumeric && s2OnlyNumeric)
                                 return -1;
-                            string s1Minus = s1.Key.Remove(s1number, endNumber - s1number + 1);
-                            string s2Minus = s2.Key.Remove(s2number, endNumber2 - s2number + 1);
+                            string s1Minus = s1.Key.Remove(s1NumericStart, s1NumericEnd - s1NumericStart + 1);
+                            string s2Minus = s2.Key.Remove(s2NumericStart, s2NumericEnd - s2NumericStart + 1);
                             int comparison = string.Compare(s1Minus, s2Minus, StringComparison.InvariantCultureIgnoreCase);
                             if (comparison != 0)
                                 return comparison;
-                            if (s1number == s2number && decimals1 != decimals2)
-                                return decimals1 - decimals2;
+                            if (s1NumericStart == s2NumericStart && s1Number != s2Number)
+                                return s1Number - s2Number;
                             int lengthDiff = s1.Key.Length - s2.Key.Length;
                             if (lengthDiff != 0)
                                 return lengthDiff;
@@ -1620,8 +1620,8 @@ namespace AlbeRix
                 ret = statusPair.GetPairString(value, string.Empty, null);
             else
             {
-                DeviceClass prepairDevice = (DeviceClass)plugin.HsApplication.GetDeviceByRef(deviceRef);
-                ret = statusPair.GetPairString(value, prepairDevice.get_ScaleText(null), prepairDevice.get_AdditionalDisplayData(null));
+                DeviceClass device = (DeviceClass)plugin.HsApplication.GetDeviceByRef(deviceRef);
+                ret = statusPair.GetPairString(value, device.get_ScaleText(null), device.get_AdditionalDisplayData(null));
             }
             return ret;
         }
