@@ -586,13 +586,13 @@ namespace AlbeRix
                 if (expirationTime != TimeSpan.MaxValue) Controls.Expire(expirationTime);
             }
 
-            var processContolStag = false;
+            var processControls = false;
 
             switch (readControls)
             {
                 case ReadControlsEnum.PreRead:
                 case ReadControlsEnum.LazyRead:
-                    processContolStag = true;
+                    processControls = true;
                     break;
                 case ReadControlsEnum.OnDemmand:
                     // OnDemmand only installs an empty placeholder without querying the host, and
@@ -614,7 +614,7 @@ namespace AlbeRix
                 }
                 else
                 {
-                    var singleRangeControls = processContolStag
+                    var singleRangeControls = processControls
                         ? Hs.CAPIGetControlEx(ReferenceId, true)
                         : null;
 
@@ -622,7 +622,7 @@ namespace AlbeRix
 
                     // The full control list is fetched only if some control is a single-range
                     // entry. Otherwise the first list is reused as the full list.
-                    if (processContolStag)
+                    if (processControls)
                         for (var i = 0; i < singleRangeControls.Length; i++)
                         {
                             if (!singleRangeControls[i].SingleRangeEntry) continue;
@@ -631,18 +631,18 @@ namespace AlbeRix
                             break;
                         }
 
-                    var allControls = processContolStag
+                    var allControls = processControls
                         ? hasSingleRangeControls
                             ? Hs.CAPIGetControlEx(ReferenceId, false)
                             : singleRangeControls
                         : null;
 
-                    // Fetched even when processContolStag is false, although the result is then
+                    // Fetched even when processControls is false, although the result is then
                     // discarded.
                     var multiStatePiars = Hs.DeviceVSP_GetAllStatus(ReferenceId);
 
 
-                    newControls = processContolStag
+                    newControls = processControls
                         ? new ControlInfo(Hs, ReferenceId, allControls, singleRangeControls, multiStatePiars)
                         : null;
                 }
@@ -751,40 +751,40 @@ namespace AlbeRix
                 ? !bLocationFirst ? Location2 : Location1
                 : "";
 
-            var tmp = new StringBuilder();
-            var tmpFull = new StringBuilder();
-            var tmpLoc = new StringBuilder();
+            var fullName = new StringBuilder();
+            var decoratedName = new StringBuilder();
+            var locationName = new StringBuilder();
 
             // Worked example: locationB "Floor1", locationA "Kitchen", Name "Light" gives FullName
             // "Floor1 Kitchen Light", DecoratedFullName "[Floor1, Kitchen] Light" and LocationName
             // "Floor1, Kitchen".
             if (locationB.Length > 0)
             {
-                tmp.Append(locationB);
+                fullName.Append(locationB);
 
-                tmpFull.Append('[');
-                tmpFull.Append(locationB);
+                decoratedName.Append('[');
+                decoratedName.Append(locationB);
 
-                tmpLoc.Append(locationB);
+                locationName.Append(locationB);
             }
 
             if (locationA.Length > 0)
             {
-                if (tmp.Length > 0) tmp.Append(' ');
-                tmp.Append(locationA);
+                if (fullName.Length > 0) fullName.Append(' ');
+                fullName.Append(locationA);
 
-                if (tmpFull.Length == 0)
-                    tmpFull.Append('[');
+                if (decoratedName.Length == 0)
+                    decoratedName.Append('[');
                 else
-                    tmpFull.Append(", ");
-                tmpFull.Append(locationA);
-                tmpFull.Append(']');
+                    decoratedName.Append(", ");
+                decoratedName.Append(locationA);
+                decoratedName.Append(']');
 
-                if (tmpLoc.Length > 0) tmpLoc.Append(", ");
-                tmpLoc.Append(locationA);
+                if (locationName.Length > 0) locationName.Append(", ");
+                locationName.Append(locationA);
             }
-            else if (tmpFull.Length > 0)
-                tmpFull.Append(']');
+            else if (decoratedName.Length > 0)
+                decoratedName.Append(']');
 
             var name = Name;
             // For a child device, the first known associated device decorates the name. If the
@@ -806,15 +806,15 @@ namespace AlbeRix
                             var nameParts = assocDevice.Name.Split(separators, 2);
                             if (Name.StartsWith(nameParts[0], StringComparison.OrdinalIgnoreCase))
                             {
-                                if (tmpFull.Length > 0) tmpFull.Append(' ');
-                                tmpFull.Append('(').Append(assocDevice.Name).Append(')');
+                                if (decoratedName.Length > 0) decoratedName.Append(' ');
+                                decoratedName.Append('(').Append(assocDevice.Name).Append(')');
 
                                 name = Name.Substring(nameParts[0].Length).Trim();
                                 break;
                             }
 
-                            if (tmpFull.Length > 0) tmpFull.Append(' ');
-                            tmpFull.Append('(').Append(assocDevice.Name).Append(')');
+                            if (decoratedName.Length > 0) decoratedName.Append(' ');
+                            decoratedName.Append('(').Append(assocDevice.Name).Append(')');
 
                             break;
                         }
@@ -824,29 +824,29 @@ namespace AlbeRix
             // from the decorated name.
             if (Name.Length > 0)
             {
-                if (tmp.Length > 0) tmp.Append(' ');
-                tmp.Append(Name);
+                if (fullName.Length > 0) fullName.Append(' ');
+                fullName.Append(Name);
             }
 
             if (name.Length > 0)
             {
-                if (tmpFull.Length > 0) tmpFull.Append(' ');
-                tmpFull.Append(name);
+                if (decoratedName.Length > 0) decoratedName.Append(' ');
+                decoratedName.Append(name);
             }
 
-            FullName = tmp.ToString();
-            DecoratedFullName = tmpFull.ToString();
+            FullName = fullName.ToString();
+            DecoratedFullName = decoratedName.ToString();
 
             // The type in braces is added only to DecoratedFullNameAndType, after
             // DecoratedFullName has already been taken.
             if (!string.IsNullOrWhiteSpace(DeviceTypeString))
-                tmpFull.Append(" {")
+                decoratedName.Append(" {")
                     .Append(DeviceTypeString)
                     .Append('}');
 
-            DecoratedFullNameAndType = tmpFull.ToString();
+            DecoratedFullNameAndType = decoratedName.ToString();
 
-            LocationName = tmpLoc.ToString();
+            LocationName = locationName.ToString();
 
             return FullName;
         }
@@ -1077,8 +1077,7 @@ namespace AlbeRix
 
             if (graphicsCount == 0) return true;
 
-            List<Tuple<double, double, int>> subSearchLists;
-            subSearchLists = new List<Tuple<double, double, int>>();
+            var subSearchLists = new List<Tuple<double, double, int>>();
             var vspList = plugin.HsApplication.DeviceVSP_GetAllStatus(ReferenceId);
             for (var vi = 0; vi < vspList.Length; vi++)
                 subSearchLists.Add(
