@@ -450,8 +450,8 @@ namespace AlbeRix
         // Create an edit text box with the tag name.
         private string BuildTagNameEdit(string tag)
         {
-            var as_string = new StringBuilder();
-            as_string.Append(PageBuilderAndMenu.clsPageBuilder.FormStart(BuildElementName("TagRename", tag), BuildElementName("TagRename", tag),
+            var stb = new StringBuilder();
+            stb.Append(PageBuilderAndMenu.clsPageBuilder.FormStart(BuildElementName("TagRename", tag), BuildElementName("TagRename", tag),
                 "post"));
             var tagbox = new jqTextBox(BuildElementName("TagRename", tag), "text", tag, PageName, 30, true);
 
@@ -460,10 +460,10 @@ namespace AlbeRix
                              @" by clicking on it.  The tag must not be notes based or have a virtual device. The name applies to rule based " +
                              PrefixAndTag;
 
-            as_string.Append(tagbox.Build());
-            as_string.Append(PageBuilderAndMenu.clsPageBuilder.FormEnd());
+            stb.Append(tagbox.Build());
+            stb.Append(PageBuilderAndMenu.clsPageBuilder.FormEnd());
 
-            return as_string.ToString();
+            return stb.ToString();
         }
 
         // Build rule editor when slider closed.
@@ -509,7 +509,7 @@ namespace AlbeRix
             stb.Append("<tr><td class='tablecell_label' colspan='5'>");
             var tab = new jqSlidingTab(BuildElementName("SlideDevices", tag), PageName);
             tab.toolTip = "Open to see tag assignment by type";
-            tab.tab.AddContent(BuildDevicesInTagFull(tag).ToString().ToString());
+            tab.tab.AddContent(BuildDevicesInTagFull(tag).ToString());
             bool tabAlreadyOpen = false;
             editorTagsOpen.TryGetValue(BuildElementName("SlideDevices", tag), out tabAlreadyOpen);
 
@@ -761,8 +761,8 @@ namespace AlbeRix
                 }
             }
 
-            if (Web_UI_Util.GetWebDataByPartialKey(parts, "Revert", out string value2) &&
-                string.Compare(value2, "submit", StringComparison.InvariantCultureIgnoreCase) == 0)
+            if (Web_UI_Util.GetWebDataByPartialKey(parts, "Revert", out string buttonValue) &&
+                string.Compare(buttonValue, "submit", StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 Console.WriteLine("Revert request");
                 // Setting both copies to null makes the next GetWebPage clone them again from the
@@ -773,8 +773,8 @@ namespace AlbeRix
                 return postBackProc(PageName, data, user, userRights);
             }
 
-            if (Web_UI_Util.GetWebDataByPartialKey(parts, "Save", out value2) &&
-                string.Compare(value2, "submit", StringComparison.InvariantCultureIgnoreCase) == 0)
+            if (Web_UI_Util.GetWebDataByPartialKey(parts, "Save", out buttonValue) &&
+                string.Compare(buttonValue, "submit", StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 Console.WriteLine("Save request begin");
                 // Invalid rules and empty rule sets are removed from the working copy before it is
@@ -945,11 +945,11 @@ namespace AlbeRix
                 if (rule == null) return true;
                 // The checkbox posts "checked" when it is ticked. Any other value means it is not
                 // ticked.
-                bool b = string.Compare(formValue, "checked", StringComparison.InvariantCultureIgnoreCase) == 0;
+                bool isChecked = string.Compare(formValue, "checked", StringComparison.InvariantCultureIgnoreCase) == 0;
 
-                if (rule.Not != b)
+                if (rule.Not != isChecked)
                 {
-                    rule.Not = b;
+                    rule.Not = isChecked;
                     editorRules.Modified = true;
                     refreshNeeded = UpdateRuleSlider(isAdmin, tag);
                 }
@@ -1003,8 +1003,8 @@ namespace AlbeRix
                     rulesList.Add(ruleList);
                 }
 
-                var rule2 = new TagRule(string.Empty, TagRuleMatchLocation.Name, TagRuleMatchType.Contains, false);
-                ruleList.Add(rule2);
+                var newRule = new TagRule(string.Empty, TagRuleMatchLocation.Name, TagRuleMatchType.Contains, false);
+                ruleList.Add(newRule);
 
                 refreshNeeded = UpdateRuleSlider(isAdmin, tag);
 
@@ -1044,11 +1044,11 @@ namespace AlbeRix
             }
             
             // These request require a reference value so deal separeatly
-            if (Web_UI_Util.GetWebDataByPartialKey(parts, "action", out string value3) &&
+            if (Web_UI_Util.GetWebDataByPartialKey(parts, "action", out string actionValue) &&
                 Web_UI_Util.GetWebDataByPartialKey(parts, "reference", out string referenceValue) &&
                 !string.IsNullOrWhiteSpace(referenceValue))
             {
-                switch (value3)
+                switch (actionValue)
                 {
                     case "AddVirtualDevice":
                         Console.WriteLine("Virtual Device addition confirmation received");
@@ -1126,11 +1126,11 @@ namespace AlbeRix
         private bool ProcessElements(NameValueCollection postData, string elementStartsWith, PostBackDelegate postBackDelegate)
         {
             if (GetPostValue(postData, elementStartsWith,
-                out IList<string> value, out IList<string> data))
+                out IList<string> values, out IList<string> keys))
             {
-                for (int i = 0; i < data.Count; i++)
+                for (int i = 0; i < keys.Count; i++)
                 {
-                    if (GetRuleValue(data[i], out string tag, out int ruleSetIndex, out int ruleIndex))
+                    if (GetRuleValue(keys[i], out string tag, out int ruleSetIndex, out int ruleIndex))
                     {
                         IList<TagRule> ruleList = null;
                         IList<IList<TagRule>> rulesList = editorRules.RulesForTag(tag);
@@ -1151,7 +1151,7 @@ namespace AlbeRix
                             rule = ruleList[ruleIndex];
                         }
 
-                        if (postBackDelegate(data[i], value[i], tag, ruleSetIndex, ruleIndex, rulesList, ruleList, rule) == false)
+                        if (postBackDelegate(keys[i], values[i], tag, ruleSetIndex, ruleIndex, rulesList, ruleList, rule) == false)
                         {
                             return false;
                         }
@@ -1172,11 +1172,11 @@ namespace AlbeRix
             string tag, ISet<int> devices, TagTypeEnum tagType, bool linkToDeviceEditor)
         {
             var deviceNames = new List<KeyValuePair<string, int>>();
-            var bildr = new StringBuilder();
+            var nameBuilder = new StringBuilder();
 
             foreach (int device in devices)
             {
-                bildr.Clear();
+                nameBuilder.Clear();
                 // Note tags are read for every type except Rule, and rule tags for every type
                 // except Device. Both needs both sets, and All needs neither check.
                 ISet<string> deviceTags = tagType != TagTypeEnum.Rule ? editorDeviceInfoCache.GetDeviceTags(device, TagTypeEnum.Device) : null;
@@ -1197,13 +1197,13 @@ namespace AlbeRix
                 string location = editorDeviceInfoCache.GetDeviceInfo(device).LocationName;
                 if (!string.IsNullOrEmpty(location))
                 {
-                    bildr.Append('[');
-                    bildr.Append(location);
-                    bildr.Append("] ");
+                    nameBuilder.Append('[');
+                    nameBuilder.Append(location);
+                    nameBuilder.Append("] ");
                 }
 
-                bildr.Append(editorDeviceInfoCache.GetDeviceInfo(device).Name);
-                deviceNames.Add(new KeyValuePair<string, int>(bildr.ToString(), device));
+                nameBuilder.Append(editorDeviceInfoCache.GetDeviceInfo(device).Name);
+                deviceNames.Add(new KeyValuePair<string, int>(nameBuilder.ToString(), device));
             }
 
 
@@ -1313,36 +1313,36 @@ namespace AlbeRix
 
         /// <summary>
         /// Gathers every posted key with the given ordinal prefix, together with its trimmed value.
-        /// Both lists are filled in the same order, so value[i] belongs to key[i]. When nothing
+        /// Both lists are filled in the same order, so values[i] belongs to keys[i]. When nothing
         /// matches, both stay null and the method returns false.
         /// </summary>
-        private static bool GetPostValue(NameValueCollection PostData, string valueNameStartsWith, out IList<string> result, out IList<string> postData)
+        private static bool GetPostValue(NameValueCollection postData, string valueNameStartsWith, out IList<string> values, out IList<string> keys)
         {
-            result = null;
-            postData = null;
-            foreach (string key in PostData)
+            values = null;
+            keys = null;
+            foreach (string key in postData)
             {
                 if (key != null && key.StartsWith(valueNameStartsWith, StringComparison.InvariantCulture))
                 {
-                    if (result == null)
+                    if (values == null)
                     {
-                        result = new List<string>();
+                        values = new List<string>();
                     }
 
                     // Trim is called on the value directly, so a key that has no value would throw
                     // here.
-                    result.Add(PostData.Get(key).Trim());
+                    values.Add(postData.Get(key).Trim());
 
-                    if (postData == null)
+                    if (keys == null)
                     {
-                        postData = new List<string>();
+                        keys = new List<string>();
                     }
 
-                    postData.Add(key);
+                    keys.Add(key);
                 }
             }
 
-            return (result != null && result.Count > 0);
+            return (values != null && values.Count > 0);
         }
 
         /// <summary>
