@@ -38,29 +38,28 @@ namespace AlbeRix
 					// The single-range list is reused as the full list only when it is already
 					// cached and holds no SingleRangeEntry control. Otherwise the server is asked
 					// for the full list with ranges expanded.
-					var justValueSetupControls = true;
+					var fetchFullList = true;
 					if (_SingleRangeControls != null)
 					{
-						justValueSetupControls = false;
+						fetchFullList = false;
 						for (var x = 0; x < _SingleRangeControls.Count; x++)
 						{
 							if (_SingleRangeControls[x].SingleRangeEntry)
 							{
-								justValueSetupControls = true;
+								fetchFullList = true;
 								break;
 							}
 						}
 					}
 
 					IList<CAPIControl> fullControls;
-					if (!justValueSetupControls)
+					if (!fetchFullList)
 					{
 						fullControls = _SingleRangeControls;
 					}
 					else
 					{
-						var array = _HSApplication.CAPIGetControlEx(ReferenceId, false);
-						fullControls = array;
+						fullControls = _HSApplication.CAPIGetControlEx(ReferenceId, false);
 					}
 
 					// Assigning through the setter also stamps the time Expire measures age from.
