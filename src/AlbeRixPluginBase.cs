@@ -1100,12 +1100,10 @@ namespace AlbeRix
                             deviceInfo2.CachedGetString = newDeviceString;
                         }
 
-                        // vpref is always 1, so isChange is always passed as true.
-                        var vpref = 1;
-
-                        if (this.OnDeviceStringChangeOverridden && !this.QueueBackgroundEvent((int)BackgroundEventsEnum.OnDeviceStringChange, deviceRef2, vpref > 0, newDeviceString))
+                        // isChange is always passed as true.
+                        if (this.OnDeviceStringChangeOverridden && !this.QueueBackgroundEvent((int)BackgroundEventsEnum.OnDeviceStringChange, deviceRef2, true, newDeviceString))
                         {
-                            this.OnDeviceStringChange(deviceRef2, vpref > 0, newDeviceString);
+                            this.OnDeviceStringChange(deviceRef2, true, newDeviceString);
                         }
                         break;
 

@@ -100,16 +100,16 @@ namespace AlbeRix
 
             try
             {
-                var cachedPeers = cpsLinks.PluginFunction("GetCrossLinkedPeers", new object[] { deviceRef, applySquelch });
+                var peers = cpsLinks.PluginFunction("GetCrossLinkedPeers", new object[] { deviceRef, applySquelch });
                 // A null answer is not cached, so the next call asks the plugin again.
-                if (cachedPeers == null)
+                if (peers == null)
                 {
                     return null;
                 }
 
                 // The cast throws if the plugin returns another type; the catch below turns that
                 // into null.
-                var cachedPeersWithTimestamp = new Tuple<IList<object>, DateTime>((IList<object>)cachedPeers, DateTime.UtcNow);
+                var cachedPeersWithTimestamp = new Tuple<IList<object>, DateTime>((IList<object>)peers, DateTime.UtcNow);
                 lock (cachedCrossLinkedPeers)
                 {
                     cachedCrossLinkedPeers[key] = cachedPeersWithTimestamp;

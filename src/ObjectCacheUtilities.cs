@@ -16,8 +16,7 @@ namespace AlbeRix
 
         public static string BuildKey(params object[] objects)
         {
-            string s = ObjectToString(0, objects);
-            return s;
+            return ObjectToString(0, objects);
         }
         private static string ObjectToString(int depth, params object[] objects)
         {
@@ -46,7 +45,7 @@ namespace AlbeRix
                     if (o is string)
                     {
                         sb.Append("S:");
-                        sb.Append(((string)o).ToString());
+                        sb.Append((string)o);
                     }
                     else
                         if (o is bool)
@@ -105,8 +104,7 @@ namespace AlbeRix
                         // Other types rely on ToString, so two different objects with the same
                         // text produce the same key.
                         sb.Append("O:");
-                        string str = o.ToString();
-                        sb.Append(str);
+                        sb.Append(o.ToString());
                     }
                 }
             }

@@ -21,8 +21,7 @@ namespace AlbeRix
         {
             byte[] bytes = Encoding.UTF8.GetBytes(s);
             var sha1 = System.Security.Cryptography.SHA1.Create();
-            byte[] hashBytes = sha1.ComputeHash(bytes);
-            return hashBytes;
+            return sha1.ComputeHash(bytes);
         }
 
         
@@ -32,8 +31,7 @@ namespace AlbeRix
             foreach (byte b in bytes)
             {
                 // "x2" always writes two lowercase digits, so 10 becomes "0a".
-                var hex = b.ToString("x2");
-                sb.Append(hex);
+                sb.Append(b.ToString("x2"));
             }
             return sb.ToString();
         }
