@@ -48,10 +48,10 @@ namespace AlbeRix {
             // The control name joins prefix, "CountValue", sUnique and UID, so two editors on one
             // page stay apart only if one of those differs; the post handler has to rebuild the
             // same name.
-            var timeEdit = new Scheduler.clsJQuery.jqTextBox(prefix + "CountValue" + sUnique + "_ID" + this.UID, 
+            var countEdit = new Scheduler.clsJQuery.jqTextBox(prefix + "CountValue" + sUnique + "_ID" + this.UID, 
                 percentageAllowed ? "percentage" : "number", currentValue, "Events", 6, true);
-            timeEdit.width = 10;
-            html.Append(timeEdit.Build());
+            countEdit.width = 10;
+            html.Append(countEdit.Build());
 
             return html;
         }
@@ -169,11 +169,11 @@ namespace AlbeRix {
                 // Out-of-range fields are clamped rather than rejected. "0:30:75:10" gives 23
                 // hours and 59 minutes, and modified is set so the caller can tell the value was
                 // changed.
-                int hours1 = Math.Max(Math.Min(hours, 23), -23);
-                int minutes1 = Math.Max(Math.Min(minutes, 59), -59);
-                int seconds1 = Math.Max(Math.Min(seconds, 59), -59);
+                int clampedHours = Math.Max(Math.Min(hours, 23), -23);
+                int clampedMinutes = Math.Max(Math.Min(minutes, 59), -59);
+                int clampedSeconds = Math.Max(Math.Min(seconds, 59), -59);
                 
-                if (hours != hours1 || minutes != minutes1 || seconds != seconds1)
+                if (hours != clampedHours || minutes != clampedMinutes || seconds != clampedSeconds)
                 {
                     modified = true;
                 }
@@ -182,11 +182,11 @@ namespace AlbeRix {
                 {
                     // Each field loses its sign separately, so "-1:2:0:0" becomes 1 day 2 hours,
                     // not a negative span. Days are never clamped.
-                    timeSpan = new TimeSpan(Math.Abs(days), Math.Abs(hours1), Math.Abs(minutes1), Math.Abs(seconds1));
+                    timeSpan = new TimeSpan(Math.Abs(days), Math.Abs(clampedHours), Math.Abs(clampedMinutes), Math.Abs(clampedSeconds));
                 }
                 else
                 {
-                    timeSpan = new TimeSpan(days, hours1, minutes1, seconds1);
+                    timeSpan = new TimeSpan(days, clampedHours, clampedMinutes, clampedSeconds);
                 }
                 return true;
             }

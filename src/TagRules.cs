@@ -92,7 +92,7 @@ namespace AlbeRix
 
                 // Write the rules list.
                 int validRuleCount = 0;
-                int rulesIndex1 = 1;
+                int rulesListIndex = 1;
                 
                 foreach (var rulesList in tagRules.Value)
                 {
@@ -109,11 +109,11 @@ namespace AlbeRix
                         // Keys follow the form Tag{n}_Rule_{list}_{rule}, with both indexes
                         // starting at 1. Load splits on '_' into four parts, which depends on this
                         // exact layout.
-                        plugin.HsApplication.SaveINISetting("Rules", tagKey + "_Rule_" + rulesIndex1 + "_" + rulesIndex, rule.ToIniString(), plugin.IniFileName());
+                        plugin.HsApplication.SaveINISetting("Rules", tagKey + "_Rule_" + rulesListIndex + "_" + rulesIndex, rule.ToIniString(), plugin.IniFileName());
                         rulesIndex += 1;
                         validRuleCount += 1;
                     }
-                    rulesIndex1 += 1;
+                    rulesListIndex += 1;
                 }
 
                 tagIndex += 1;
